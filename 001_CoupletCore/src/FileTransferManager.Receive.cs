@@ -6,6 +6,15 @@ namespace Couplet.Core;
 
 public sealed partial class FileTransferManager
 {
+    /// <summary>The accept is out and no older channel is left: the transfer shows as running
+    /// again, and its speed is measured from the resume point.</summary>
+    private Task ResumeRunningAsync(Transfer t)
+    {
+        t.SpeedMarkTicks = 0;
+        Notify(t);
+        return Task.CompletedTask;
+    }
+
     /// <summary>PC dialled a phone→PC channel; client speaks after its bytes handshake.</summary>
     private async Task ReceiveDataAsync(Transfer t, LinkChannel ch, CancellationToken ct)
     {
@@ -29,7 +38,7 @@ public sealed partial class FileTransferManager
                 // Checked after every read so a cancel, a resend or a finish stops writes to the
                 // part file at once.
                 if (t.State != TransferState.Running || t.Gen != gen) return; // answered, resent, or left
-                if (f.Value.Type == (byte)SyncType.FileChunk)
+                if (f.Value.Type == SyncWire.FileChunk)
                 {
                     var (off, data) = FileChunkCodec.Decode(f.Value.Payload);
                     await w.WriteAsync(off, data, ct).ConfigureAwait(false);
@@ -42,7 +51,7 @@ public sealed partial class FileTransferManager
                     if (now - lastProgress >= ProgressEvery.TotalMilliseconds)
                     { lastProgress = now; Notify(t); await _send(new FileProgressMsg { Id = t.Id, Bytes = t.Bytes }).ConfigureAwait(false); }
                 }
-                else if (f.Value.Type == (byte)SyncType.FileEnd) break;        // sender closes
+                else if (f.Value.Type == SyncWire.FileEnd) break;        // sender closes
             }
             // final count right away — don't make the sender wait up to ProgressEvery to settle at 100%
             await _send(new FileProgressMsg { Id = t.Id, Bytes = w.Length }).ConfigureAwait(false);

@@ -172,13 +172,13 @@ public sealed partial class FileTransferManager
             switch (r.Verdict)
             {
                 case ReceivedFiles.Resolve.Verdict.DuplicateDone: t.FinalPath = r.ExistingPath; t.Bytes = t.Size; t.State = TransferState.Done; break;
-                case ReceivedFiles.Resolve.Verdict.FreshRename: m.Name = r.Name; break;
+                case ReceivedFiles.Resolve.Verdict.FreshRename: m.Name = r.Name; t.PartPath = r.PartPath; break;
                 case ReceivedFiles.Resolve.Verdict.ResumePart: t.Name = m.Name; t.PartPath = r.PartPath; t.Bytes = r.Offset; break;
             }
             // A file already received with the same content is answered with Done and no data
             // channel is opened.
             if (t.State == TransferState.Done) { Save(); reply = null!; toRun = null!; }
-            else { t.Name = m.Name; t.State = TransferState.Running; Save(); reply = r.Reply(m.Name); toRun = t; }
+            else { t.Name = m.Name; t.State = TransferState.Running; Save(); reply = r.Reply(m.Id); toRun = t; }
         }
         if (toRun == null)
         {
@@ -247,4 +247,12 @@ public sealed partial class FileTransferManager
         // Only this channel's reference is cleared; a newer channel may already have replaced it.
         try { await task.ConfigureAwait(false); } finally { if (t.Channel == ch) t.Channel = null; }
     }
+
+    private static string MimeOf(string path) => Path.GetExtension(path).ToLowerInvariant() switch
+    {
+        ".jpg" or ".jpeg" => "image/jpeg", ".png" => "image/png", ".gif" => "image/gif", ".webp" => "image/webp",
+        ".heic" => "image/heic", ".mp4" => "video/mp4", ".mp3" => "audio/mpeg", ".pdf" => "application/pdf",
+        ".txt" => "text/plain", ".zip" => "application/zip",
+        _ => "application/octet-stream",
+    };
 }

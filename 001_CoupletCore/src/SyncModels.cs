@@ -45,3 +45,23 @@ public interface ISyncSettings
     /// </summary>
     string Language { get; }       // Hello2.Lang — "ar" or anything else = English
 }
+
+/// <summary>What the host hands the sync module; every part may be left out.</summary>
+public sealed class SyncModuleOptions
+{
+    /// <summary>Where texts.json, history.json and transfers.json are kept; null keeps nothing.</summary>
+    public string? DataDir { get; set; }
+    public IClipboardPlatform? Clipboard { get; set; }
+    public IPcMediaSource? Media { get; set; }
+    public IBatterySource? Battery { get; set; }
+    public ISyncSettings Settings { get; set; } = new DefaultSyncSettings();
+    public TimeSpan BatteryPoll { get; set; } = TimeSpan.FromSeconds(15);
+
+    sealed class DefaultSyncSettings : ISyncSettings
+    {
+        public bool AutoSendClipboard => false;
+        public string ReceivedFolder { get; } = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads", "Couplet");
+        public string Language => "en";
+    }
+}
