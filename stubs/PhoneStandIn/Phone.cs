@@ -104,7 +104,7 @@ public sealed class Phone : IAsyncDisposable
                 switch (SyncJson.Str(m, "t"))
                 {
                     case "sync.clip": await SendAsync(new { t = "sync.clip.ack", id }); break;
-                    case "sync.file.offer" when AutoAccept: _ = DownloadAsync(m); break;
+                    case "sync.file.offer" when AutoAccept: _ = AcceptAsync(m); break;
                     case "sync.file.accept": _ = UploadAsync(id, m.GetProperty("offset").GetInt64()); break;
                     case "sync.file.done" or "sync.file.reject" or "sync.file.cancel": _uploads.TryRemove(id, out _); break;
                 }
@@ -136,8 +136,8 @@ public sealed class Phone : IAsyncDisposable
         catch (IOException e) { Log?.Invoke("! upload: " + e.Message); }
     }
 
-    /// <summary>Accepts from the bytes already in this transfer's part file, then writes the chunks.</summary>
-    async Task DownloadAsync(JsonElement offer)
+    /// <summary>Accepts a PC offer from the bytes already in this transfer's part file, then downloads it.</summary>
+    public async Task AcceptAsync(JsonElement offer)
     {
         var id = SyncJson.Str(offer, "id") ?? "";
         var part = Path.Combine(FilesDir, id + ".part");
@@ -162,7 +162,7 @@ public sealed class Phone : IAsyncDisposable
                             SyncJson.Str(offer, "sha256") ?? "", FilesDir, SyncJson.Str(offer, "name") ?? id, default);
                         await SendAsync(new { t = "sync.file.done", id, ok, path, error });
                         Log?.Invoke(ok ? "Saved " + path : "Download failed: " + error);
-                        break;
+                        // The PC closes the channel once it has the done message.
                     }
                 }
             }

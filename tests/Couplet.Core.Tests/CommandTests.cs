@@ -70,11 +70,9 @@ public class ProTests
         await using var pro = await Rig.StartAsync(pro: true);
         Assert.True(await pro.Sync.RequestRepliesAsync("k"));
         Assert.True(await pro.Sync.RequestDigestAsync(7));
-        Assert.True(await pro.Sync.GetPhotoAsync("p1"));
         await pro.PhoneSaysAsync(new { t = "sync.notif.post", key = "k2", kind = "sms", actions = new[] { new { id = "r", reply = true } } });
         await pro.Phone.WaitForAsync("sync.ai.replies.req", m => m.S("key") == "k2");
         await pro.Phone.WaitForAsync("sync.ai.digest.req", m => m.GetProperty("since").GetInt64() == 7);
-        await pro.Phone.WaitForAsync("sync.photos.get", m => m.S("id") == "p1");
 
         await pro.PhoneSaysAsync(new { t = "sync.ai.replies", key = "k2", options = new[] { "Yes", "No" } });
         Assert.Equal(["Yes", "No"], pro.Sync.Notifications.RepliesFor("k2"));
@@ -100,6 +98,14 @@ public class ProTests
         await rig.Phone.WaitForAsync("sync.photos.req", m => m.GetProperty("limit").GetInt32() == 24);
         await rig.PhoneSaysAsync(new { t = "sync.photos", items = new[] { new { id = "p1", name = "a.jpg", thumb = "AAAA" } } });
         Assert.Equal("a.jpg", Assert.Single(rig.Sync.Photos).Name);
+
+        // The full photo comes as a normal file offer.
+        Assert.True(await rig.Sync.GetPhotoAsync("p1"));
+        await rig.Phone.WaitForAsync("sync.photos.get", m => m.S("id") == "p1");
+        File.WriteAllBytes(Path.Combine(rig.Dir, "a.jpg"), [1, 2, 3]);
+        await rig.Phone.SendFileAsync(Path.Combine(rig.Dir, "a.jpg"));
+        await Rig.Until(() => rig.Sync.Files.Transfers.FirstOrDefault()?.State == TransferState.Done);
+        Assert.True(File.Exists(Path.Combine(rig.Settings.ReceivedFolder, "a.jpg")));
     }
 }
 
