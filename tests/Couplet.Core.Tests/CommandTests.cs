@@ -65,7 +65,7 @@ public class ProTests
         Assert.False(await free.Sync.GetPhotoAsync("p"));
         await free.PhoneSaysAsync(new { t = "sync.notif.post", key = "k", kind = "msg", actions = new[] { new { id = "r", reply = true } } });
         await Task.Delay(200);
-        Assert.Empty(free.Phone.Received.Where(m => m.S("t")!.EndsWith(".req") || m.S("t") == "sync.photos.get"));
+        Assert.DoesNotContain(free.Phone.Received, m => m.S("t")!.EndsWith(".req") || m.S("t") == "sync.photos.get");
 
         await using var pro = await Rig.StartAsync(pro: true);
         Assert.True(await pro.Sync.RequestRepliesAsync("k"));

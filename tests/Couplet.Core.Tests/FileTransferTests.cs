@@ -223,6 +223,6 @@ public class TransferListTests
         Assert.Equal((TransferState.Failed, "expired"), (incoming.State, incoming.Error));
         Assert.False(File.Exists(incoming.PartPath));
         again.ClearFinished();
-        Assert.Empty(new FileTransferManager(_ => Task.CompletedTask, () => false, () => Dir, state).Transfers.Where(t => !t.IsActive));
+        Assert.DoesNotContain(new FileTransferManager(_ => Task.CompletedTask, () => false, () => Dir, state).Transfers, t => !t.IsActive);
     }
 }

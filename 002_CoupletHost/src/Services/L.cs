@@ -56,6 +56,9 @@ public static class L
     }
 }
 
+/// <summary>The profile Windows gives a connected network.</summary>
+public enum NetCategory { Unknown, Public, Private, Domain }
+
 /// <summary>
 /// Which network interface the PC is reachable on, what profile Windows gives
 /// the connected networks, and whether IPv4 is available at all.

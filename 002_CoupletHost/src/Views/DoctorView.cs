@@ -79,7 +79,7 @@ public sealed class DoctorView : UserControl
         // shown as unknown, with the network settings button offered.
         rows.Add(cat == NetCategory.Public
             ? CheckRow("warn", Couplet.Host.Services.L.Get("DocNetType"), Couplet.Host.Services.L.Get("DocPublic"), openNet)
-            : cat is NetCategory.Private or NetCategory.DomainAuthenticated
+            : cat is NetCategory.Private or NetCategory.Domain
                 ? CheckRow("ok", Couplet.Host.Services.L.Get("DocNetType"), Couplet.Host.Services.L.F("DocPrivate", string.IsNullOrEmpty(friendly) ? Couplet.Host.Services.L.Get("Wifi") : friendly), null)
                 : CheckRow("wait", Couplet.Host.Services.L.Get("DocNetType"), Couplet.Host.Services.L.Get("DocNetUnknown"), openNet));
 

@@ -175,26 +175,26 @@ public sealed class FilesView : UserControl
         // as 99 until the state becomes Done.
         var pct = (int)Math.Floor(t.Fraction * 100);
 
-        var warn = t.State == TransferState.PausedWifi;
+        var warn = t.State == TransferState.Waiting;
         var bad = t.State == TransferState.Failed;
         r.Status.Text = t.State switch
         {
-            TransferState.Preparing => L.Get("Preparing"),
-            TransferState.Waiting => L.Get("WaitingPhone"),
-            TransferState.Transferring => Speed(t, pct),
-            TransferState.PausedWifi => $"{pct}% · {L.Get("WaitingWifi")}",
+            TransferState.Queued => L.Get("Preparing"),
+            TransferState.Offered => L.Get("WaitingPhone"),
+            TransferState.Running => Speed(t, pct),
+            TransferState.Waiting => $"{pct}% · {L.Get("WaitingWifi")}",
             TransferState.Done => t.Direction == TransferDirection.FromPhone
                 ? $"{L.Get("Saved")} · {L.Size(t.Size)} · {L.Get("Complete")} · {L.Time(t.CompletedMs ?? t.CreatedMs)}"
                 : $"{L.Get("Sent")} · {L.Size(t.Size)} · {L.Time(t.CompletedMs ?? t.CreatedMs)}",
             TransferState.Declined => L.Get("Declined"),
-            TransferState.Canceled => L.Get("Cancelled"),
+            TransferState.Cancelled => L.Get("Cancelled"),
             _ => t.Error switch { "hash" => L.Get("FailedHash"), "space" => L.Get("FailedSpace"),
                                   "expired" => L.Get("Expired"), "io" => L.Get("FailedIo"),
                                   _ => L.Get("Failed") },
         };
         Ui.Fg(r.Status, warn ? "WarnBrush" : bad ? "ErrBrush" : "MutedBrush");
 
-        r.Bar.Visibility = t.State is TransferState.Transferring or TransferState.PausedWifi
+        r.Bar.Visibility = t.State is TransferState.Running or TransferState.Waiting
             ? Visibility.Visible : Visibility.Collapsed;
         r.Bar.Value = t.Fraction;
         r.Bar.SetResourceReference(System.Windows.Controls.Control.ForegroundProperty,

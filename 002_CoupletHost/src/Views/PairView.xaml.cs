@@ -94,7 +94,7 @@ public partial class PairView : UserControl
         var devices = svc.Adb.Devices;
         // A device in the ready state wins; otherwise an unauthorized device is reported before
         // "none".
-        if (!devices.Any(d => d.State == UsbDeviceState.Device)) return
+        if (!devices.Any(d => d.State == UsbDeviceState.Ready)) return
             devices.Any(d => d.State == UsbDeviceState.Unauthorized) ? L.Get("UsbUnauthorized")
             : L.Get("UsbNone");
         return L.Get("UsbReady");

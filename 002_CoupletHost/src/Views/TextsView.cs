@@ -135,12 +135,12 @@ public sealed class TextsView : UserControl
     {
         var text = Ui.Bidi(Ui.T(m.Text, "Body", 14.5));
         var when = L.Time(m.Ts);
-        // Only outgoing messages show a status; any status other than Sending or NotSent reads as
+        // Only outgoing messages show a status; any status other than Sending or Failed reads as
         // sent from the PC.
         if (m.Outgoing) when += " · " + L.Get(m.Status switch
         {
             TextStatus.Sending => "Sending",
-            TextStatus.NotSent => "NotSent",
+            TextStatus.Failed => "NotSent",
             _ => "SentFromPc",
         });
         var time = Ui.M(Ui.T(when, "Small", 11.5), top: 2);
@@ -159,7 +159,7 @@ public sealed class TextsView : UserControl
             time.Opacity = .75;
             // A failed outgoing message gets a thicker error border so it stands out from the
             // borderless sent bubbles.
-            if (m.Status == TextStatus.NotSent)
+            if (m.Status == TextStatus.Failed)
             {
                 bubble.SetResourceReference(Border.BorderBrushProperty, "ErrBrush");
                 bubble.BorderThickness = new Thickness(1.5);
