@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using System.Text.Json;
 using System.Text.Json.Serialization;
 using PhoneLink.Core;
 
@@ -100,14 +99,12 @@ public sealed class ClipHistory
 {
     const int Keep = 200;
     readonly string? _path;
-    readonly List<ClipEntry> _items = [];
+    readonly List<ClipEntry> _items;
 
     public ClipHistory(string? path)
     {
         _path = path;
-        if (path == null || !File.Exists(path)) return;
-        try { _items.AddRange(JsonSerializer.Deserialize<List<ClipEntry>>(File.ReadAllText(path), SyncJson.Options) ?? []); }
-        catch (JsonException e) { PhoneLinkLog.Warn("history.json: " + e.Message); }
+        _items = SyncJson.LoadList<ClipEntry>(path);
     }
 
     public IReadOnlyList<ClipEntry> Items
@@ -145,14 +142,5 @@ public sealed class ClipHistory
         lock (_items) { _items.RemoveAll(e => e.Id == id); Save(); }
     }
 
-    void Save()
-    {
-        if (_path == null) return;
-        try
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
-            File.WriteAllText(_path, JsonSerializer.Serialize(_items.Where(e => !e.Sensitive), SyncJson.Options));
-        }
-        catch (IOException e) { PhoneLinkLog.Warn("history.json: " + e.Message); }
-    }
+    void Save() => SyncJson.SaveList(_path, _items.Where(e => !e.Sensitive));
 }

@@ -47,6 +47,25 @@ public static class SyncJson
 
     /// <summary>UTF-8 JSON of the message's runtime type.</summary>
     public static byte[] Serialize(object message) => JsonSerializer.SerializeToUtf8Bytes(message, message.GetType(), Options);
+
+    /// <summary>A list kept in a JSON file; empty when there is no file or it does not parse.</summary>
+    internal static List<T> LoadList<T>(string? path)
+    {
+        if (path == null || !File.Exists(path)) return [];
+        try { return JsonSerializer.Deserialize<List<T>>(File.ReadAllText(path), Options) ?? []; }
+        catch (JsonException e) { PhoneLinkLog.Warn(Path.GetFileName(path) + ": " + e.Message); return []; }
+    }
+
+    internal static void SaveList<T>(string? path, IEnumerable<T> items)
+    {
+        if (path == null) return;
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            File.WriteAllText(path, JsonSerializer.Serialize(items, Options));
+        }
+        catch (IOException e) { PhoneLinkLog.Warn(Path.GetFileName(path) + ": " + e.Message); }
+    }
 }
 
 public static class SyncIds

@@ -1,6 +1,4 @@
-using System.Text.Json;
 using System.Text.Json.Serialization;
-using PhoneLink.Core;
 
 namespace Couplet.Core;
 
@@ -31,14 +29,12 @@ public sealed class Conversation
 public sealed class TextsStore
 {
     readonly string? _path;
-    readonly List<Conversation> _convs = [];
+    readonly List<Conversation> _convs;
 
     public TextsStore(string? path)
     {
         _path = path;
-        if (path == null || !File.Exists(path)) return;
-        try { _convs.AddRange(JsonSerializer.Deserialize<List<Conversation>>(File.ReadAllText(path), SyncJson.Options) ?? []); }
-        catch (JsonException e) { PhoneLinkLog.Warn("texts.json: " + e.Message); }
+        _convs = SyncJson.LoadList<Conversation>(path);
     }
 
     public static bool IsText(NotifPost n) => n.Kind == "sms";
@@ -116,14 +112,5 @@ public sealed class TextsStore
         lock (_convs) { _convs.Clear(); Save(); }
     }
 
-    void Save()
-    {
-        if (_path == null) return;
-        try
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
-            File.WriteAllText(_path, JsonSerializer.Serialize(_convs, SyncJson.Options));
-        }
-        catch (IOException e) { PhoneLinkLog.Warn("texts.json: " + e.Message); }
-    }
+    void Save() => SyncJson.SaveList(_path, _convs);
 }
