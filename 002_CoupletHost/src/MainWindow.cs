@@ -1,5 +1,4 @@
 using System.ComponentModel;
-using System.IO;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Couplet.Host.Services;
@@ -129,8 +128,8 @@ public sealed class MainWindow : Window
             ShowActivated = false;
         }
         ApplyDirection();
-        if (svc.Phone == null && App.StartScreen is null or "pair") ShowPairing();
-        else ShowScreen(App.StartScreen ?? "notifications");
+        var start = App.StartScreen ?? (svc.Phone == null ? "pair" : "notifications");
+        ShowScreen(start == "pair" || _screens.ContainsKey(start) ? start : "notifications");
     }
 
     public void ShowScreen(string name)
