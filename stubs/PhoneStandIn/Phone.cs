@@ -63,10 +63,12 @@ public sealed class Phone : IAsyncDisposable
     public Task SendAsync(object message) =>
         (_link ?? throw new IOException("Not connected")).SendAsync(JsonSerializer.SerializeToUtf8Bytes(message));
 
-    /// <summary>A message typed as one line of JSON.</summary>
+    /// <summary>A message typed as one line of JSON. A typed hello2 is refused: it could claim Pro,
+    /// which only a test's own call sets.</summary>
     public Task SendJsonAsync(string json)
     {
         using var doc = JsonDocument.Parse(json);
+        if (SyncJson.Str(doc.RootElement, "t") == "sync.hello2") throw new InvalidOperationException("The phone sends its own hello2");
         return SendAsync(doc.RootElement);
     }
 
