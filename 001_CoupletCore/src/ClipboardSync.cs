@@ -121,7 +121,7 @@ public sealed class ClipHistory
             var pinned = _items.Any(e => e.Text == text && e.Pinned);
             _items.RemoveAll(e => e.Text == text);
             _items.Add(new ClipEntry { Id = SyncIds.New(), Text = text, Sensitive = sensitive, FromPhone = fromPhone, Pinned = pinned, Ts = SyncJson.NowMs() });
-            var drop = _items.Where(e => !e.Pinned).OrderByDescending(e => e.Ts).Skip(Keep).ToHashSet();
+            var drop = _items.Where(e => !e.Pinned).SkipLast(Keep).ToHashSet();
             _items.RemoveAll(drop.Contains);
             Save();
         }
