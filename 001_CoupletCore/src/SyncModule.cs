@@ -94,6 +94,8 @@ public sealed class SyncModule : IPhoneLinkModule, IPhoneLinkMessageHandler, IDi
         Ringing = false;
         // Cleared so the battery loop treats the next reading as a change and sends it.
         _lastSentBattery = null;
+        // Cleared so this session is told what the PC plays, even if it has not changed.
+        _lastPcMedia = null;
         var battery = _o.Battery?.Read();
         // Our Hello2 always says Pro is false and offers only the clipboard feature, as the user's
         // setting allows.

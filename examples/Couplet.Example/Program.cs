@@ -5,9 +5,10 @@ using PhoneLink.Core;
 
 var data = Path.GetFullPath(args.ElementAtOrDefault(0) ?? "example-data");
 var clipboard = new MemoryClipboard();
+var media = new MemoryMedia();
 var sync = new SyncModule(new SyncModuleOptions
 {
-    DataDir = data, Clipboard = clipboard,
+    DataDir = data, Clipboard = clipboard, Media = media,
     Settings = new ExampleSettings(Path.GetFullPath(args.ElementAtOrDefault(1) ?? Path.Combine(data, "received"))),
 });
 sync.Clipboard.AutoSend = true;
@@ -19,7 +20,9 @@ await using var host = new PhoneLinkHost(new PhoneLinkHostOptions
 });
 host.PairingRequested += r => Console.WriteLine($"{r.DeviceName} asks to pair: type {r.DisplayCode} on the phone");
 host.PairingFinished += r => Console.WriteLine($"Pairing with {r.DeviceName}: {r.Outcome}");
-sync.UnlinkedByPhoneHandler = p => host.Unpair(p.Id);
+// As the host's ForgetPhone: the session ends first, then the phone's data goes.
+void Forget(string fingerprint) { host.Unpair(fingerprint); sync.ClearPhoneData(); Console.WriteLine("Unlinked"); }
+sync.UnlinkedByPhoneHandler = p => Forget(p.Id);
 sync.PhoneConnected += () => Console.WriteLine($"Connected: {sync.Peer?.Name}");
 sync.PhoneDisconnected += () => Console.WriteLine("Disconnected");
 sync.NotificationPosted += n => Console.WriteLine($"Notification {n.Key}: {n.DisplayName}: {n.Text}");
@@ -30,7 +33,7 @@ sync.Files.Completed += t => Console.WriteLine($"{t.Direction} {t.Name}: {t.Stat
 await host.StartAsync();
 host.PairingWindowOpen = true;
 Console.WriteLine($"Listening on {host.CurrentInvite.Host} ({host.CurrentInvite.Uri})");
-Console.WriteLine("Commands: ring | stop | share TEXT | send PATH | reply KEY TEXT | dismiss KEY | clip TEXT | unlink | quit");
+Console.WriteLine("Commands: ring | stop | share TEXT | send PATH | reply KEY TEXT | dismiss KEY | clip TEXT | play TITLE | unlink | quit");
 while (Console.ReadLine() is { } line && line != "quit")
 {
     var words = line.Split(' ', 2);
@@ -44,9 +47,10 @@ while (Console.ReadLine() is { } line && line != "quit")
         case "reply" when rest.Split(' ', 2) is [var key, var text]: Console.WriteLine($"Reply {await sync.ReplyAsync(key, text) ?? "not sent"}"); break;
         case "dismiss": await sync.DismissAsync(rest); break;
         case "clip": Console.WriteLine(await sync.Clipboard.SendNowAsync(rest, false) ? "Clip delivered" : "Clip not delivered"); break;
+        case "play": media.Play(rest); break;
         case "unlink":
             await sync.SendUnlinkAsync();
-            foreach (var p in pins.All) host.Unpair(p.Fingerprint);
+            foreach (var p in pins.All) Forget(p.Fingerprint);
             break;
         default: Console.WriteLine("?"); break;
     }
@@ -60,6 +64,15 @@ sealed class MemoryClipboard : IClipboardPlatform
     public string? GetText() => _text;
     public void SetText(string text, bool sensitive) { _text = text; Console.WriteLine($"Clipboard: {(sensitive ? "(sensitive)" : text)}"); }
     public void Clear() => _text = null;
+}
+
+/// <summary>What the PC plays: a title set by the play command; the phone's commands are printed.</summary>
+sealed class MemoryMedia : IPcMediaSource
+{
+    public MediaMsg? Current { get; private set; }
+    public event Action? Changed;
+    public void Play(string title) { Current = title.Length == 0 ? null : new MediaMsg { Playing = true, Title = title, App = "Example" }; Changed?.Invoke(); }
+    public Task CommandAsync(string cmd) { Console.WriteLine($"Media command: {cmd}"); return Task.CompletedTask; }
 }
 
 sealed record ExampleSettings(string ReceivedFolder) : ISyncSettings

@@ -36,6 +36,7 @@ public sealed class PeerContext
     readonly SemaphoreSlim _write = new(1, 1);
     volatile bool _closed;
     internal long LastHeardTicks = Environment.TickCount64;
+    internal int DisconnectTold;
 
     internal PeerContext(string id, string name, TcpClient tcp, Stream stream)
     {

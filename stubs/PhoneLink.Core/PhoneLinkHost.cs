@@ -61,13 +61,23 @@ public sealed class PhoneLinkHost : IAsyncDisposable
         return Task.CompletedTask;
     }
 
-    /// <summary>Forgets a phone: its pin goes and its session ends.</summary>
+    /// <summary>Forgets a phone: its pin goes and its session ends; the modules are told before it returns.</summary>
     public void Unpair(string fingerprint)
     {
         _o.Pins.Remove(fingerprint);
         PeerContext? peer;
-        lock (_peers) _peers.TryGetValue(fingerprint, out peer);
-        peer?.Close();
+        lock (_peers) _peers.Remove(fingerprint, out peer);
+        if (peer == null) return;
+        peer.Close();
+        TellDisconnected(peer);
+    }
+
+    /// <summary>Each module hears of a session's end once, whether Unpair or the session itself ends it.</summary>
+    void TellDisconnected(PeerContext peer)
+    {
+        if (Interlocked.Exchange(ref peer.DisconnectTold, 1) == 1) return;
+        foreach (var m in _o.Modules)
+            try { m.OnPeerDisconnected(peer); } catch (Exception e) { PhoneLinkLog.Error("disconnect", e); }
     }
 
     async Task AcceptLoopAsync(TcpListener listener)
@@ -171,8 +181,7 @@ public sealed class PhoneLinkHost : IAsyncDisposable
             peer.Close();
             lock (_peers) if (_peers.GetValueOrDefault(fp) == peer) _peers.Remove(fp);
             PhoneLinkLog.Info($"Session with {name} ended");
-            foreach (var m in _o.Modules)
-                try { m.OnPeerDisconnected(peer); } catch (Exception e) { PhoneLinkLog.Error("disconnect", e); }
+            TellDisconnected(peer);
         }
     }
 

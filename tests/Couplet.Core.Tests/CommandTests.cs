@@ -116,10 +116,15 @@ public class UnlinkTests
     {
         await using var rig = await Rig.StartAsync();
         await rig.PhoneSaysAsync(new { t = "sync.notif.post", key = "k", kind = "sms", title = "Mom", text = "hi", ts = 1 });
+        // As CoupletService.UnlinkAsync: the phone is taken before the unlink is sent.
+        var phone = rig.Sync.Peer!.Id;
         await rig.Sync.SendUnlinkAsync();
+        rig.ForgetPhone(phone);
         await rig.Phone.WaitForAsync("sync.unlink");
         Assert.Empty(rig.Sync.Notifications.Items);
         Assert.Empty(rig.Sync.Texts.Conversations);
+        // The session's end has landed before Unpair returned, so it leaves no last-seen time.
+        await Task.Delay(500);
         Assert.Null(rig.Sync.LastSeenMs);
     }
 
@@ -132,6 +137,8 @@ public class UnlinkTests
         await rig.Phone.SendAsync(new { t = "sync.unlink" });
         await unlinked.Task.WaitAsync(TimeSpan.FromSeconds(10));
         await rig.Phone.Session.WaitAsync(TimeSpan.FromSeconds(10));
+        await Task.Delay(500);
+        Assert.Null(rig.Sync.LastSeenMs);
         Assert.Empty(rig.Pins.All);
         await Assert.ThrowsAsync<IOException>(() => rig.Phone.ConnectAsync("127.0.0.1", rig.Host.Port));
     }

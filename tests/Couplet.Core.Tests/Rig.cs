@@ -35,7 +35,7 @@ sealed class Rig : IAsyncDisposable
         {
             DataDir = Path.Combine(rig.Dir, "data"), Clipboard = rig.Clip, Media = rig.Media, Settings = rig.Settings,
         }) { LastSeenMs = lastSeenMs };
-        rig.Sync.UnlinkedByPhoneHandler = p => rig.Host.Unpair(p.Id);
+        rig.Sync.UnlinkedByPhoneHandler = p => rig.ForgetPhone(p.Id);
         rig.Host = new PhoneLinkHost(new PhoneLinkHostOptions
         {
             Identity = rig.Identity, Pins = rig.Pins, Modules = [rig.Sync], PcName = "Test PC", LoopbackOnly = true,
@@ -66,6 +66,13 @@ sealed class Rig : IAsyncDisposable
         Sync.Changed += OnChanged;
         try { await Phone.SendAsync(message); await seen.Task.WaitAsync(TimeSpan.FromSeconds(10)); }
         finally { Sync.Changed -= OnChanged; }
+    }
+
+    /// <summary>What the host's ForgetPhone does with the link and the module.</summary>
+    public void ForgetPhone(string fingerprint)
+    {
+        Host.Unpair(fingerprint);
+        Sync.ClearPhoneData();
     }
 
     public int Count(string type) => Phone.Received.Count(m => SyncJson.Str(m, "t") == type);

@@ -56,6 +56,15 @@ public class SessionTests
         await Rig.Until(() => rig.Count("sync.media") == 4);
         await Task.Delay(200);
         Assert.Equal(4, rig.Count("sync.media"));
+
+        // A new session is told the unchanged track.
+        rig.Media.Current = new MediaMsg { Playing = true, Title = "Song", Artist = "Band" };
+        rig.Media.Raise();
+        await Rig.Until(() => rig.Count("sync.media") == 5);
+        await rig.Phone.DisconnectAsync();
+        await rig.ConnectAsync();
+        await Rig.Until(() => rig.Count("sync.media") == 6);
+        Assert.Equal("Song", rig.Phone.Received.Last(m => m.S("t") == "sync.media").S("title"));
     }
 
     [Fact]
