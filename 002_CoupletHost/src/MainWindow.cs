@@ -13,27 +13,29 @@ namespace Couplet.Host;
 /// </summary>
 public sealed class MainWindow : Window
 {
-    static readonly (string Name, string Key, string Icon)[] Nav =
+    private static readonly (string Name, string Key, string Icon)[] Nav =
     [
         ("notifications", "Notifications", "bell"), ("texts", "Texts", "msg"), ("clipboard", "Clipboard", "clip"),
         ("files", "Files", "file"), ("settings", "Settings", "gear"), ("doctor", "Doctor", "shield"),
     ];
 
-    readonly CoupletService _svc;
-    readonly Dictionary<string, (UserControl View, Action Refresh)> _screens;
-    readonly Dictionary<string, Button> _navButtons = [];
-    readonly PairView _pair;
-    readonly DoctorView _doctor;
-    readonly ContentControl _content = new() { Focusable = false, Margin = new Thickness(0, 0, 16, 16) };
-    readonly TextBlock _phone = Ui.T("", "Body", 16, true);
-    readonly TextBlock _status = Ui.T("", "Small");
-    readonly Button _ring, _stopRing, _sendFile, _sendClip, _unlink;
-    readonly TextBlock _snackText = Ui.T("", "Body");
-    readonly Border _snack;
-    readonly DispatcherTimer _snackTimer = new() { Interval = TimeSpan.FromSeconds(3) };
-    string _screen = "notifications";
-    bool _pairing, _allowClose, _hinted;
-    int _pending;
+    private readonly CoupletService _svc;
+    private readonly Dictionary<string, (UserControl View, Action Refresh)> _screens;
+    private readonly Dictionary<string, Button> _navButtons = [];
+    private readonly PairView _pair;
+    private readonly DoctorView _doctor;
+    private readonly ContentControl _content = new() { Focusable = false, Margin = new Thickness(0, 0, 16, 16) };
+    private readonly TextBlock _phone = Ui.T("", "Body", 16, true);
+    private readonly TextBlock _status = Ui.T("", "Small");
+    private readonly Button _unlink;
+    private readonly TextBlock _snackText = Ui.T("", "Body");
+    private readonly Border _snack;
+    private readonly DispatcherTimer _snackTimer = new() { Interval = TimeSpan.FromSeconds(3) };
+    // Files handed over while no phone is connected; sent when it connects.
+    private readonly List<string> _waitingFiles = [];
+    private string _screen = "notifications";
+    private bool _pairing, _allowClose, _hinted;
+    private int _pending;
 
     public MainWindow(CoupletService svc)
     {
@@ -41,6 +43,7 @@ public sealed class MainWindow : Window
         Title = "Couplet";
         Width = 1000; Height = 700; MinWidth = 760; MinHeight = 520;
         SetResourceReference(FontFamilyProperty, "UiFont");
+        SetResourceReference(ForegroundProperty, "InkBrush");
         _pair = new PairView(svc, this);
         _doctor = new DoctorView(svc, this);
         var notifications = new NotificationsView(svc, this);
@@ -64,18 +67,12 @@ public sealed class MainWindow : Window
             nav.Children.Add(b);
         }
 
-        _ring = Ui.B("SmallButton", "RingPhone", "ring", () => _ = _svc.Sync.RingAsync());
-        _stopRing = Ui.B("SmallButton", "StopRinging", "ring", () => _ = _svc.Sync.StopRingAsync());
-        _sendFile = Ui.B("SmallButton", "SendFile", "file", PickAndSendFiles);
-        _sendClip = Ui.B("SmallButton", "SendClipboard", "clip", () => _ = SendClipboardAsync());
         _unlink = Ui.B("OutlineButton", "Unlink", null, () => _ = UnlinkAsync());
-        var commands = Ui.H(_ring, _stopRing, _sendFile, _sendClip, _unlink);
-        foreach (FrameworkElement c in commands.Children) c.Margin = new Thickness(8, 0, 0, 0);
-        commands.VerticalAlignment = VerticalAlignment.Center;
+        _unlink.VerticalAlignment = VerticalAlignment.Center;
         var header = Ui.Cols(Ui.Star, Ui.Auto);
         header.Margin = new Thickness(0, 16, 16, 12);
         header.Children.Add(Ui.V(_phone, Ui.M(_status, top: 2)));
-        header.Children.Add(Ui.At(commands, 0, 1));
+        header.Children.Add(Ui.At(_unlink, 0, 1));
 
         var main = Ui.Rows(Ui.Auto, Ui.Star);
         main.Children.Add(header);
@@ -99,11 +96,18 @@ public sealed class MainWindow : Window
         Content = root;
 
         // The module's events come off the UI thread; they and a timer refresh what is shown.
-        svc.Sync.Changed += Poke;
-        svc.Sync.Files.Changed += _ => Poke();
+        svc.Sync.Changed += () => Poke(ModuleChanged);
+        svc.Sync.Files.Changed += _ => Poke(OtherChange);
         var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
-        timer.Tick += (_, _) => RefreshLive();
+        timer.Tick += (_, _) => RefreshLive(false);
         timer.Start();
+        svc.Sync.PhoneConnected += () => Dispatcher.BeginInvoke(() =>
+        {
+            if (_waitingFiles.Count == 0) return;
+            var paths = _waitingFiles.ToList();
+            _waitingFiles.Clear();
+            _ = SendFilesAsync(paths);
+        });
         svc.Link.PairingRequested += r => Dispatcher.BeginInvoke(() =>
         {
             if (!_pairing) ShowPairing();
@@ -165,7 +169,7 @@ public sealed class MainWindow : Window
 
     public async Task SendFilesAsync(IEnumerable<string> paths)
     {
-        if (!_svc.Sync.IsConnected) { Snack(L.Get("NotConnected")); return; }
+        if (!_svc.Sync.IsConnected) { _waitingFiles.AddRange(paths); Snack(L.Get("NotConnected")); return; }
         ShowScreen("files");
         try { await _svc.Sync.SendFilesAsync(paths); }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { Snack(e.Message); }
@@ -173,6 +177,8 @@ public sealed class MainWindow : Window
 
     public void PickAndSendFiles()
     {
+        // The dialog needs its owner's handle, which a window never shown yet (--tray) lacks.
+        ShowAndActivate();
         var d = new Microsoft.Win32.OpenFileDialog { Multiselect = true };
         if (d.ShowDialog(this) == true) _ = SendFilesAsync(d.FileNames);
     }
@@ -219,27 +225,36 @@ public sealed class MainWindow : Window
         base.OnClosing(e);
     }
 
-    async Task UnlinkAsync()
+    private async Task UnlinkAsync()
     {
         var yes = new ConfirmDialog(this, L.Get("Unlink"), L.F("UnlinkBody", _svc.PhoneName), "Unlink").ShowDialog() == true;
         if (yes) await _svc.UnlinkAsync();
     }
 
+    // The bits of _pending: what the coalesced events were; the module's own Changed is told apart.
+    private const int OtherChange = 1, ModuleChanged = 2;
+
     /// <summary>Coalesces the module's events into one refresh on the UI thread.</summary>
-    void Poke()
+    private void Poke(int what)
     {
-        if (Interlocked.Exchange(ref _pending, 1) == 0)
-            Dispatcher.BeginInvoke(DispatcherPriority.Background, () => { _pending = 0; RefreshLive(); });
+        if (Interlocked.Or(ref _pending, what) == 0)
+            Dispatcher.BeginInvoke(DispatcherPriority.Background, () => RefreshLive((Interlocked.Exchange(ref _pending, 0) & ModuleChanged) != 0));
     }
 
-    /// <summary>Header, tray and the shown screen, unless it is one the user edits (settings) or checks by hand (doctor).</summary>
-    void RefreshLive()
+    /// <summary>
+    /// Header, tray and the shown screen. Notifications only on the module's Changed: its cards are
+    /// rebuilt, which moves the reply box's caret. Doctor without a new firewall check; settings
+    /// never, since the user edits it.
+    /// </summary>
+    private void RefreshLive(bool moduleChanged)
     {
-        if (_pairing || _screen is not ("settings" or "doctor")) RefreshShown();
-        else RefreshHeader();
+        RefreshHeader();
+        if (_pairing) _pair.Refresh();
+        else if (_screen == "doctor") _doctor.Refresh();
+        else if (_screen != "settings" && (moduleChanged || _screen != "notifications")) _screens[_screen].Refresh();
     }
 
-    void RefreshShown()
+    private void RefreshShown()
     {
         RefreshHeader();
         if (_pairing) _pair.Refresh();
@@ -248,19 +263,16 @@ public sealed class MainWindow : Window
             if (name == _screen && !_pairing) Ui.Bg(b, "RaisedBrush"); else b.Background = Brushes.Transparent;
     }
 
-    void RefreshHeader()
+    private void RefreshHeader()
     {
         var sync = _svc.Sync;
         var linked = sync.IsConnected;
         _phone.Text = _svc.Phone == null ? L.Get("TrayNoPhone") : _svc.PhoneName;
         _status.Text = !linked ? L.Get("NotConnected")
             : (sync.PhoneBattery is { } b ? b.Pct + "% · " : "") + L.Get("Linked");
-        _ring.Visibility = sync.Ringing ? Visibility.Collapsed : Visibility.Visible;
-        _stopRing.Visibility = sync.Ringing ? Visibility.Visible : Visibility.Collapsed;
-        _ring.IsEnabled = _stopRing.IsEnabled = _sendFile.IsEnabled = _sendClip.IsEnabled = linked;
         _unlink.Visibility = _svc.Phone != null ? Visibility.Visible : Visibility.Collapsed;
         App.Current.Tray?.Refresh();
     }
 
-    void ApplyDirection() => FlowDirection = L.IsRtl ? FlowDirection.RightToLeft : FlowDirection.LeftToRight;
+    private void ApplyDirection() => FlowDirection = L.IsRtl ? FlowDirection.RightToLeft : FlowDirection.LeftToRight;
 }

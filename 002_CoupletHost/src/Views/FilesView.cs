@@ -289,8 +289,8 @@ public sealed class FilesView : UserControl
     private void RefreshPhotos()
     {
         var sync = _svc.Sync;
-        var sig = sync.PhonePro.ToString() + "|" + string.Join(",", sync.Photos.Select(p => p.Id));
-        // The photo section is rebuilt only when the plan flag or the set of photo ids changes.
+        var sig = sync.PhonePro.ToString() + "|" + sync.IsConnected + "|" + string.Join(",", sync.Photos.Select(p => p.Id));
+        // The photo section is rebuilt only when the plan flag, the link or the set of photo ids changes.
         // This spares decoding every thumbnail again on each refresh.
         if (sig == _photoSig) return;
         _photoSig = sig;

@@ -105,10 +105,10 @@ public sealed class TextsView : UserControl
         Ui.Bidi(_title);
         var msgs = cur.Messages.ToList();
 
-        // The signature covers conversation id plus each message's timestamp and status, so
-        // bubbles are rebuilt only when a message arrives or a send status changes; periodic
-        // refreshes otherwise leave the list and scroll position alone.
-        var sig = cur.Id + "|" + string.Join(',', msgs.Select(m => $"{m.Ts}:{m.Status}"));
+        // The signature covers conversation id, the language, plus each message's timestamp and
+        // status, so bubbles are rebuilt only when a message arrives, a send status or the language
+        // changes; periodic refreshes otherwise leave the list and scroll position alone.
+        var sig = cur.Id + "|" + L.Lang + "|" + string.Join(',', msgs.Select(m => $"{m.Ts}:{m.Status}"));
         if (sig != _lastSig)
         {
             _lastSig = sig;
