@@ -8,7 +8,7 @@ using PhoneLink.Core;
 namespace Couplet.Host;
 
 /// <summary>
-/// The main window: a header with the phone's state and commands, the screens and their navigation,
+/// The main window: a header with the phone's state and the unlink, the screens and their navigation,
 /// the pair screen while no phone is paired, and a snackbar. Closing it hides it to the tray.
 /// </summary>
 public sealed class MainWindow : Window
