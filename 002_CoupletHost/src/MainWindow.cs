@@ -55,7 +55,7 @@ public sealed class MainWindow : Window
         {
             ["notifications"] = (notifications, notifications.Refresh), ["texts"] = (texts, texts.Refresh),
             ["clipboard"] = (clipboard, clipboard.Refresh), ["files"] = (files, files.Refresh),
-            ["settings"] = (settings, settings.Refresh), ["doctor"] = (_doctor, () => { _doctor.Recheck(); _doctor.Refresh(); }),
+            ["settings"] = (settings, settings.Refresh), ["doctor"] = (_doctor, _doctor.Refresh),
         };
 
         var nav = new StackPanel { Margin = new Thickness(12, 16, 12, 16) };
@@ -141,6 +141,8 @@ public sealed class MainWindow : Window
         if (name == "pair") { ShowPairing(); return; }
         if (!_screens.TryGetValue(name, out var screen)) return;
         _screen = name;
+        // Opening the doctor screen checks the firewall rule again.
+        if (name == "doctor") _doctor.Recheck();
         if (_pairing) { _pairing = false; _svc.Link.PairingWindowOpen = App.PairingAlwaysOpen; }
         _content.Content = screen.View;
         RefreshShown();
@@ -243,15 +245,12 @@ public sealed class MainWindow : Window
 
     /// <summary>
     /// Header, tray and the shown screen. Notifications only on the module's Changed: its cards are
-    /// rebuilt, which moves the reply box's caret. Doctor without a new firewall check; settings
-    /// never, since the user edits it.
+    /// rebuilt, which moves the reply box's caret. Settings never, since the user edits it.
     /// </summary>
     private void RefreshLive(bool moduleChanged)
     {
-        RefreshHeader();
-        if (_pairing) _pair.Refresh();
-        else if (_screen == "doctor") _doctor.Refresh();
-        else if (_screen != "settings" && (moduleChanged || _screen != "notifications")) _screens[_screen].Refresh();
+        if (_pairing || _screen != "settings" && (moduleChanged || _screen != "notifications")) RefreshShown();
+        else RefreshHeader();
     }
 
     private void RefreshShown()
