@@ -11,7 +11,7 @@ public sealed partial class FileTransferManager
     {
         List<Transfer> settle;
         lock (_gate) settle = _items.Where(t => t.Direction == TransferDirection.ToPhone
-            && t.State is TransferState.Offered or TransferState.Waiting or TransferState.Running).ToList();
+            && t.State is TransferState.Queued or TransferState.Offered or TransferState.Waiting or TransferState.Running).ToList();
         // OfferAsync awaits a send and raises events, so it must run outside the gate.
         foreach (var t in settle)   // outside the lock
         {
@@ -113,15 +113,18 @@ public sealed partial class FileTransferManager
         if (_statePath == null) return;
         try
         {
-            List<Transfer> snapshot;
-            // Only the 100 newest are kept; older items drop out of the file on the next save but
-            // stay in memory until restart.
-            lock (_gate) snapshot = _items.OrderByDescending(t => t.CreatedMs).Take(100).ToList();
-            Directory.CreateDirectory(Path.GetDirectoryName(_statePath)!);
-            // The list is written to a temp file and then moved over the real one, so a crash
-            // mid-write never leaves a truncated transfers.json.
-            File.WriteAllText(_statePath + ".tmp", JsonSerializer.Serialize(snapshot, SyncJson.Options));
-            File.Move(_statePath + ".tmp", _statePath, overwrite: true);
+            // The gate is held through the write, so two saves never share the temp file.
+            lock (_gate)
+            {
+                // Only the 100 newest are kept; older items drop out of the file on the next save but
+                // stay in memory until restart.
+                var snapshot = _items.OrderByDescending(t => t.CreatedMs).Take(100).ToList();
+                Directory.CreateDirectory(Path.GetDirectoryName(_statePath)!);
+                // The list is written to a temp file and then moved over the real one, so a crash
+                // mid-write never leaves a truncated transfers.json.
+                File.WriteAllText(_statePath + ".tmp", JsonSerializer.Serialize(snapshot, SyncJson.Options));
+                File.Move(_statePath + ".tmp", _statePath, overwrite: true);
+            }
         } catch (IOException) { }
     }
 }

@@ -71,8 +71,7 @@ public sealed partial class FileTransferManager
         // hash is known.
         lock (_gate) _items.Add(t);
         Save();
-        // When offline the transfer stays Queued and is not offered by OnConnectedAsync, which
-        // only offers Offered, Waiting or Running ToPhone items.
+        // When offline the transfer stays Queued until OnConnectedAsync offers it.
         if (_connected()) await OfferAsync(t).ConfigureAwait(false);
         return t;
     }
@@ -228,10 +227,11 @@ public sealed partial class FileTransferManager
     {
         var t = Get(id);
         if (t == null || !t.IsActive) return;
+        // Cancelled is set before the close, as in CancelAsync, so the data loop doesn't go back to Waiting.
+        t.State = TransferState.Cancelled;
         t.Channel?.Close();
         if (t.Direction == TransferDirection.FromPhone) PartFileWriter.TryDelete(t.PartPath);
         t.Accepted?.TrySetCanceled();
-        t.State = TransferState.Cancelled;
         Finish(t);
     }
 

@@ -88,6 +88,9 @@ public sealed class SyncModule : IPhoneLinkModule, IPhoneLinkMessageHandler, IDi
         // session until its Hello2 arrives.
         PhoneHello2Received = false;
         PhonePro = false;
+        PhoneFeatures = new() { Clip = false, Notif = false, Texts = false, Media = false, Files = false };
+        PhoneBattery = null;
+        PhoneLang = "en";
         Digest = null;
         Photos = [];
         PhoneMedia = null;

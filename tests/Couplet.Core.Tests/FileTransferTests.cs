@@ -134,7 +134,7 @@ public class FileTransferTests
     }
 
     [Fact]
-    public async Task An_outgoing_transfer_cut_off_waits_and_resumes_from_the_phone_offset()
+    public async Task An_outgoing_transfer_cut_off_waits_and_resumes_from_the_phone_offset_and_a_queued_one_is_offered()
     {
         await using var rig = await Rig.StartAsync();
         rig.Phone.AutoAccept = false;
@@ -145,6 +145,9 @@ public class FileTransferTests
         await Rig.Until(() => t.State == TransferState.Running);
         await rig.Phone.DisconnectAsync();
         await Rig.Until(() => t.State == TransferState.Waiting);
+        // A file sent while the phone is away is offered once it is back.
+        var later = await rig.Sync.Files.SendFileAsync(MakeFile(rig, "later.bin", 1000));
+        Assert.Equal(TransferState.Queued, later.State);
 
         // The phone kept the first 300,000 bytes.
         Directory.CreateDirectory(rig.Phone.FilesDir);
@@ -153,7 +156,8 @@ public class FileTransferTests
         var done = DoneAsync(rig);
         await rig.ConnectAsync();
         await done;
-        Assert.Equal(2, rig.Count("sync.file.offer"));
+        await Rig.Until(() => t.State == TransferState.Done && later.State == TransferState.Done);
+        Assert.Equal(3, rig.Count("sync.file.offer"));
         Assert.Equal(File.ReadAllBytes(path), File.ReadAllBytes(t.FinalPath!));
     }
 
