@@ -28,7 +28,7 @@ public sealed class PcMedia : IPcMediaSource, IDisposable
             _mgr = await GlobalSystemMediaTransportControlsSessionManager.RequestAsync();
             // The handler is not awaited, so a session switch refreshes in the background; any
             // exception from it is caught inside RefreshAsync.
-            _mgr.CurrentSessionChanged += (_, _) => AttachAsync();
+            _mgr.CurrentSessionChanged += OnSessionChanged;
             await AttachAsync();
         }
         catch (Exception e) { PhoneLinkLog.Warn("PC media unavailable: " + e.Message); }
@@ -52,6 +52,7 @@ public sealed class PcMedia : IPcMediaSource, IDisposable
         await RefreshAsync();
     }
 
+    private void OnSessionChanged(GlobalSystemMediaTransportControlsSessionManager m, CurrentSessionChangedEventArgs e) { _ = AttachAsync(); }
     private void OnProps(GlobalSystemMediaTransportControlsSession s, MediaPropertiesChangedEventArgs e) { _ = RefreshAsync(); }
     private void OnPlayback(GlobalSystemMediaTransportControlsSession s, PlaybackInfoChangedEventArgs e) { _ = RefreshAsync(); }
 
@@ -109,6 +110,7 @@ public sealed class PcMedia : IPcMediaSource, IDisposable
 
     public void Dispose()
     {
+        if (_mgr != null) _mgr.CurrentSessionChanged -= OnSessionChanged;
         if (_session != null) { _session.MediaPropertiesChanged -= OnProps; _session.PlaybackInfoChanged -= OnPlayback; }
     }
 }

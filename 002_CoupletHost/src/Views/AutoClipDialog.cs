@@ -38,12 +38,13 @@ public sealed class AutoClipDialog : Dialog
         var adb = _svc.Adb;
         if (adb is null || !adb.Available) { _status.Text = L.Get("UsbNoAdb"); _grant.IsEnabled = false; return; }
         IReadOnlyList<UsbDevice> devices;
+        string? error = null;
         try { devices = await adb.PollOnceAsync(); }
-        catch (Exception ex) { devices = Array.Empty<UsbDevice>(); _status.Text = ex.Message; }
+        catch (Exception ex) { devices = Array.Empty<UsbDevice>(); error = ex.Message; }
         var ready = devices.Where(d => d.State == UsbDeviceState.Ready).ToList();
         if (ready.Count == 0)
         {
-            _status.Text = devices.Any(d => d.State == UsbDeviceState.Unauthorized) ? L.Get("UsbUnauthorized") : L.Get("AcNoDevice");
+            _status.Text = error ?? (devices.Any(d => d.State == UsbDeviceState.Unauthorized) ? L.Get("UsbUnauthorized") : L.Get("AcNoDevice"));
             _grant.IsEnabled = false;
             // Offered only when no device is ready; it polls again and rebuilds the list.
             var retry = Ui.B("SmallButton", "Next", onClick: () => LoadDevicesAsync(), icon: "↻");
@@ -97,10 +98,11 @@ public sealed class AutoClipDialog : Dialog
             using var p = Process.Start(psi)!;
             var so = p.StandardOutput.ReadToEndAsync();
             var se = p.StandardError.ReadToEndAsync();
-            // Caps the wait at 20 seconds; on timeout WaitForExitAsync throws, and the catch
-            // reports it as a failure.
+            // Caps the wait at 20 seconds; on timeout adb is killed, WaitForExitAsync throws, and the
+            // catch reports it as a failure.
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
-            await p.WaitForExitAsync(cts.Token);
+            try { await p.WaitForExitAsync(cts.Token); }
+            catch (OperationCanceledException) { p.Kill(entireProcessTree: true); throw; }
             var all = (await so + await se).Trim();
             // Success also requires output containing neither "Exception" nor "Error", since a
             // failed grant can still exit with code 0.

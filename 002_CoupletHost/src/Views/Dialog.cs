@@ -6,7 +6,7 @@ namespace Couplet.Host.Views;
 
 /// <summary>Own-UI dialog: a modal window with a shared frame (surface card, title, body, and a right-aligned
 /// button row). Subclasses fill <see cref="Body"/> and the button row; buttons set
-/// <see cref="Window.DialogResult"/> to close. Enter closes without accepting.</summary>
+/// <see cref="Window.DialogResult"/> to close. Enter closes without accepting, unless a button is the default.</summary>
 public class Dialog : Window
 {
     protected readonly StackPanel Body = new();
@@ -45,8 +45,8 @@ public class Dialog : Window
         card.MouseLeftButtonDown += (_, e) => { if (e.ButtonState == MouseButtonState.Pressed)
             { try { DragMove(); } catch (InvalidOperationException) { } } };
         Content = card;
-        // Enter closes the dialog without accepting.
-        KeyDown += (_, e) => { if (e.Key == Key.Enter) DialogResult = false; };
+        // Enter closes the dialog without accepting; a default button takes Enter itself.
+        KeyDown += (_, e) => { if (e.Key == Key.Enter && !Buttons.Children.OfType<Button>().Any(b => b.IsDefault)) DialogResult = false; };
     }
 
     protected Button AddButton(string key, bool primary, Action? onClick)

@@ -183,6 +183,7 @@ public sealed class TextsView : UserControl
         // The id is captured now so a reply still goes to this conversation if the user switches
         // before the background send completes.
         var id = _selected;
+        var name = _svc.Sync.Texts.Get(id)?.Name ?? id;
         // Keyed to the conversation, not a number.
         _ = Task.Run(async () =>
         {
@@ -190,7 +191,7 @@ public sealed class TextsView : UserControl
             // A null result means the reply was refused; the notice is marshalled back to the UI
             // thread because this continuation runs on the thread pool.
             if (result is null) Dispatcher.BeginInvoke(
-                new Action(() => _win.Snack(L.F("CantReply", id))));
+                new Action(() => _win.Snack(L.F("CantReply", name))));
         });
     }
 }
