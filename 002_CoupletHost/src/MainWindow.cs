@@ -31,8 +31,6 @@ public sealed class MainWindow : Window
     private readonly TextBlock _snackText = Ui.T("", "Body");
     private readonly Border _snack;
     private readonly DispatcherTimer _snackTimer = new() { Interval = TimeSpan.FromSeconds(3) };
-    // Files handed over while no phone is connected; sent when it connects.
-    private readonly List<string> _waitingFiles = [];
     private string _screen = "notifications";
     private bool _pairing, _allowClose, _hinted;
     private int _pending;
@@ -101,13 +99,6 @@ public sealed class MainWindow : Window
         var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
         timer.Tick += (_, _) => RefreshLive(false);
         timer.Start();
-        svc.Sync.PhoneConnected += () => Dispatcher.BeginInvoke(() =>
-        {
-            if (_waitingFiles.Count == 0) return;
-            var paths = _waitingFiles.ToList();
-            _waitingFiles.Clear();
-            _ = SendFilesAsync(paths);
-        });
         svc.Link.PairingRequested += r => Dispatcher.BeginInvoke(() =>
         {
             if (!_pairing) ShowPairing();
@@ -171,8 +162,9 @@ public sealed class MainWindow : Window
 
     public async Task SendFilesAsync(IEnumerable<string> paths)
     {
-        if (!_svc.Sync.IsConnected) { _waitingFiles.AddRange(paths); Snack(L.Get("NotConnected")); return; }
-        ShowScreen("files");
+        // While no phone is connected the transfers stay queued and are offered when it connects.
+        if (!_svc.Sync.IsConnected) Snack(L.Get("NotConnected"));
+        else ShowScreen("files");
         try { await _svc.Sync.SendFilesAsync(paths); }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { Snack(e.Message); }
     }
