@@ -1,5 +1,3 @@
-using System.IO;
-using System.Security.Cryptography;
 using PhoneLink.Core;
 
 namespace Couplet.Core;

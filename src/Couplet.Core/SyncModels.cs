@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace Couplet.Core;
 
 /// <summary>The battery fact the sync host supplies. This package never probes the OS itself.</summary>
