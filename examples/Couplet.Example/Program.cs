@@ -16,7 +16,7 @@ using var identity = DeviceIdentity.LoadOrCreate(data);
 var pins = new PinStore(Path.Combine(data, "pins.json"));
 await using var host = new PhoneLinkHost(new PhoneLinkHostOptions
 {
-    Identity = identity, Pins = pins, Modules = [sync], PcName = "Example PC", BasePort = 47621, PortCount = 9, LoopbackOnly = true,
+    Identity = identity, Pins = pins, Modules = [sync], PcName = "Example PC", BasePort = SyncWire.BasePort, PortCount = SyncWire.PortCount, LoopbackOnly = true,
 });
 host.PairingRequested += r => Console.WriteLine($"{r.DeviceName} asks to pair: type {r.DisplayCode} on the phone");
 host.PairingFinished += r => Console.WriteLine($"Pairing with {r.DeviceName}: {r.Outcome}");

@@ -1,6 +1,3 @@
-using System.Collections.Concurrent;
-using System.IO;
-using System.Text.Json;
 using PhoneLink.Core;
 
 namespace Couplet.Core;
@@ -62,7 +59,7 @@ public sealed partial class FileTransferManager
     {
         var t = new Transfer
         {
-            Id = Guid.NewGuid().ToString().Replace("-", ""), Direction = TransferDirection.ToPhone,
+            Id = SyncIds.New(), Direction = TransferDirection.ToPhone,
             Name = name ?? Path.GetFileName(path), Size = new FileInfo(path).Length,
             SourcePath = path, Mime = MimeOf(path), Sha256 = await ChunkSender.Sha256Async(path, ct).ConfigureAwait(false),
             DeleteSourceAfter = deleteAfter,

@@ -1,6 +1,4 @@
 using System.Collections.Concurrent;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Text.Json;
 using PhoneLink.Core;
 
@@ -14,7 +12,7 @@ namespace Couplet.Core;
 /// </summary>
 public sealed class SyncModule : IPhoneLinkModule, IPhoneLinkMessageHandler, IDisposable
 {
-    readonly SyncModuleOptions _o;
+    readonly SyncModuleOptions _options;
     readonly ConcurrentDictionary<string, (string Key, string? ConvId)> _pendingActions = new();
     readonly CancellationTokenSource _cts = new();
     readonly List<ShareEntry> _shares = [];
@@ -44,7 +42,7 @@ public sealed class SyncModule : IPhoneLinkModule, IPhoneLinkMessageHandler, IDi
     public TextsStore Texts { get; }
     public ClipboardSync Clipboard { get; }
     public FileTransferManager Files { get; }
-    public ISyncSettings Settings => _o.Settings;
+    public ISyncSettings Settings => _options.Settings;
     public PeerContext? Peer => _peer;
     public bool IsConnected => _peer is { IsConnected: true };
     public IReadOnlyList<ShareEntry> Shares
@@ -60,7 +58,7 @@ public sealed class SyncModule : IPhoneLinkModule, IPhoneLinkMessageHandler, IDi
     public event Action<string>? NotificationRemoved;
     public event Action<ShareMsg>? ShareReceived;
     public event Action<string, bool, string?>? ActionResult;
-    public event System.Action<PeerContext>? UnlinkedByPhone;
+    public event Action<PeerContext>? UnlinkedByPhone;
     public event Action? PhoneConnected;
     public event Action? PhoneDisconnected;
     /// <summary>Set by the host. It is called when the phone unlinks this PC.</summary>
@@ -68,13 +66,13 @@ public sealed class SyncModule : IPhoneLinkModule, IPhoneLinkMessageHandler, IDi
 
     public SyncModule(SyncModuleOptions? options = null)
     {
-        _o = options ?? new();
+        _options = options ?? new();
         Notifications = new NotificationStore();
-        Texts = new TextsStore(Cc("texts.json"));
-        Clipboard = new ClipboardSync(_o.Clipboard!, SendOrThrowAsync, new ClipHistory(Cc("history.json")), null, SendClipAsFileAsync) { CanSend = () => IsConnected && PhoneFeatures.Clip };
-        Files = new FileTransferManager(SendOrThrowAsync, () => IsConnected, () => _o.Settings.ReceivedFolder, Cc("transfers.json"));
-        if (_o.Media != null) _o.Media.Changed += () => _ = SendPcMediaAsync();
-        if (_o.Battery != null) _ = Task.Run(() => BatteryLoopAsync(_cts.Token));
+        Texts = new TextsStore(DataPath("texts.json"));
+        Clipboard = new ClipboardSync(_options.Clipboard, SendOrThrowAsync, new ClipHistory(DataPath("history.json")), null, SendClipAsFileAsync) { CanSend = () => IsConnected && PhoneFeatures.Clip };
+        Files = new FileTransferManager(SendOrThrowAsync, () => IsConnected, () => _options.Settings.ReceivedFolder, DataPath("transfers.json"));
+        if (_options.Media != null) _options.Media.Changed += () => _ = SendPcMediaAsync();
+        if (_options.Battery != null) _ = Task.Run(() => BatteryLoopAsync(_cts.Token));
     }
 
     // ── connection ────────────────────────────────────────────────────────────
@@ -99,15 +97,15 @@ public sealed class SyncModule : IPhoneLinkModule, IPhoneLinkMessageHandler, IDi
         _lastSentBattery = null;
         // Cleared so this session is told what the PC plays, even if it has not changed.
         _lastPcMedia = null;
-        var battery = _o.Battery?.Read();
+        var battery = _options.Battery?.Read();
         // Our Hello2 always says Pro is false and offers only the clipboard feature, as the user's
         // setting allows.
         await TrySendAsync(new Hello2Msg
         {
             Pro = false,
-            Features = new SyncFeatures { Clip = _o.Settings.AutoSendClipboard },
+            Features = new SyncFeatures { Clip = _options.Settings.AutoSendClipboard },
             Battery = battery,
-            Lang = _o.Settings.Language == "ar" ? "ar" : "en",
+            Lang = _options.Settings.Language == "ar" ? "ar" : "en",
         }).ConfigureAwait(false);
         // The Hello2 counts as the last battery update, so the loop waits a full minute before it
         // sends again.
@@ -214,8 +212,8 @@ public sealed class SyncModule : IPhoneLinkModule, IPhoneLinkMessageHandler, IDi
                 if (media is not null) PhoneMedia = media.None ? null : media;
                 break;
             case "sync.media.cmd":
-                if (SyncJson.Str(m, "cmd") is { } cmd && _o.Media != null)
-                    try { await _o.Media.CommandAsync(cmd).ConfigureAwait(false); }
+                if (SyncJson.Str(m, "cmd") is { } cmd && _options.Media != null)
+                    try { await _options.Media.CommandAsync(cmd).ConfigureAwait(false); }
                     catch (Exception e) { PhoneLinkLog.Warn($"PC media command: {e.Message}"); }
                 break;
             case "sync.ring.stop":
@@ -465,8 +463,8 @@ public sealed class SyncModule : IPhoneLinkModule, IPhoneLinkMessageHandler, IDi
 
     async Task SendPcMediaAsync()
     {
-        if (_o.Media == null || !IsConnected) return;
-        var m = _o.Media.Current;
+        if (_options.Media == null || !IsConnected) return;
+        var m = _options.Media.Current;
         if (m is null)
         {
             await TrySendAsync(new MediaNoneMsg()).ConfigureAwait(false);
@@ -490,19 +488,19 @@ public sealed class SyncModule : IPhoneLinkModule, IPhoneLinkMessageHandler, IDi
     {
         while (!ct.IsCancellationRequested)
         {
-            try { await Task.Delay(_o.BatteryPoll, ct).ConfigureAwait(false); } catch (OperationCanceledException) { break; }
+            try { await Task.Delay(_options.BatteryPoll, ct).ConfigureAwait(false); } catch (OperationCanceledException) { break; }
             try
             {
                 if (!IsConnected) continue;
-                var b = _o.Battery!.Read();
+                var b = _options.Battery!.Read();
                 if (b is null) continue;
                 // A change means any whole-percent move or a charging flip. A first reading always
                 // counts as a change.
-                bool big = _lastSentBattery is null || Math.Abs(b.Pct - _lastSentBattery.Pct) >= 1 || b.Charging != _lastSentBattery.Charging;
+                bool changed = _lastSentBattery is null || Math.Abs(b.Pct - _lastSentBattery.Pct) >= 1 || b.Charging != _lastSentBattery.Charging;
                 bool due = SyncJson.NowMs() - _lastBatterySentMs >= 60_000; // at most one update a minute
                 // Both conditions must hold. A change inside the minute is dropped, but a later
                 // poll resends it if it still differs.
-                if (!big || !due) continue;
+                if (!changed || !due) continue;
                 var sent = await TrySendAsync(new BatteryMsg { Pct = b.Pct, Charging = b.Charging }).ConfigureAwait(false);
                 if (sent) { _lastSentBattery = b; _lastBatterySentMs = SyncJson.NowMs(); }
             }
@@ -519,5 +517,5 @@ public sealed class SyncModule : IPhoneLinkModule, IPhoneLinkMessageHandler, IDi
     /// <summary>
     /// With no data directory, the stores get null paths.
     /// </summary>
-    string? Cc(string f) => _o.DataDir == null ? null : Path.Combine(_o.DataDir, f);
+    string? DataPath(string file) => _options.DataDir == null ? null : Path.Combine(_options.DataDir, file);
 }
