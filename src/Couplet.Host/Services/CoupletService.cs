@@ -88,10 +88,10 @@ public sealed class CoupletService : IAsyncDisposable
         Link = new PhoneLinkHost(new PhoneLinkHostOptions
         {
             Identity = Identity, Pins = Pins,
-            Modules = new[] { (IPhoneLinkModule)Sync },
+            Modules = [Sync],
             PcName = PcNameOverride ?? Environment.MachineName,
             MdnsInstanceName = (PcNameOverride ?? Environment.MachineName) + "-Sync",
-            BasePort = 47621, PortCount = 9,
+            BasePort = SyncWire.BasePort, PortCount = SyncWire.PortCount,
             LoopbackOnly = LoopbackOnly,
             AdvertiseMdns = !LoopbackOnly,
             PingInterval = PingInterval,
@@ -101,7 +101,7 @@ public sealed class CoupletService : IAsyncDisposable
 
         // The tunnel maps the phone's port 47620 to whichever port the host actually bound, so
         // Link must be started first.
-        Adb = new AdbReverseHelper(Link.Port) { PhonePort = 47620, OnlySerial = UsbSerial };
+        Adb = new AdbReverseHelper(Link.Port) { PhonePort = SyncWire.UsbPhonePort, OnlySerial = UsbSerial };
         if (Adb.Available && !NoUsb) Adb.Start();
         else if (!Adb.Available) PhoneLinkLog.Info("adb not found; USB needs adb.exe next to Couplet.exe or in PATH");
         UpdateSendTo();

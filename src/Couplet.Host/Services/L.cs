@@ -1,5 +1,9 @@
 using System.Globalization;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using System.Windows;
+using PhoneLink.Core;
 
 namespace Couplet.Host.Services;
 
@@ -42,7 +46,7 @@ public static class L
         // culture.
         if (t.Date == DateTime.Today) return t.ToString("HH:mm", CultureInfo.InvariantCulture);
         if (t.Date == DateTime.Today.AddDays(-1)) return Get("Yesterday");
-        return t.ToString(Lang == "ar" ? "d MMM" : "d MMM", Culture);
+        return t.ToString("d MMM", Culture);
     }
 
     public static string Size(long bytes)
@@ -68,19 +72,19 @@ public static class NetworkInfo
     /// <summary>This machine's current best LAN interface, by the same rule as
     /// PairingInvite.BestLocalAddress (there must be one definition of "which
     /// adapter" or the QR shows one address and Wi-Fi Sync binds another).</summary>
-    public static (string name, string kind, System.Net.IPAddress ip)? BestInterface()
+    public static (string name, string kind, IPAddress ip)? BestInterface()
     {
-        var ip = PhoneLink.Core.PairingInvite.BestLocalAddress();
+        var ip = PairingInvite.BestLocalAddress();
         if (ip == null) return null;
-        foreach (var n in System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces())
+        foreach (var n in NetworkInterface.GetAllNetworkInterfaces())
         {
-            if (n.OperationalStatus != System.Net.NetworkInformation.OperationalStatus.Up) continue;
+            if (n.OperationalStatus != OperationalStatus.Up) continue;
             if (!n.GetIPProperties().UnicastAddresses.Any(u => u.Address.Equals(ip))) continue;
             var kind = n.NetworkInterfaceType switch
             {
-                System.Net.NetworkInformation.NetworkInterfaceType.Wireless80211 => "Wi-Fi",
-                System.Net.NetworkInformation.NetworkInterfaceType.Ethernet
-                    or System.Net.NetworkInformation.NetworkInterfaceType.GigabitEthernet => "Ethernet",
+                NetworkInterfaceType.Wireless80211 => "Wi-Fi",
+                NetworkInterfaceType.Ethernet
+                    or NetworkInterfaceType.GigabitEthernet => "Ethernet",
                 _ => n.Name,
             };
             return (n.Name, kind, ip);
@@ -124,8 +128,8 @@ public static class NetworkInfo
 
     /// <summary>Whether any non-loopback interface that is up has an IPv4 address.</summary>
     public static bool HasIPv4 =>
-        System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces().Any(n =>
-            n.OperationalStatus == System.Net.NetworkInformation.OperationalStatus.Up &&
-            n.NetworkInterfaceType != System.Net.NetworkInformation.NetworkInterfaceType.Loopback &&
-            n.GetIPProperties().UnicastAddresses.Any(u => u.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork));
+        NetworkInterface.GetAllNetworkInterfaces().Any(n =>
+            n.OperationalStatus == OperationalStatus.Up &&
+            n.NetworkInterfaceType != NetworkInterfaceType.Loopback &&
+            n.GetIPProperties().UnicastAddresses.Any(u => u.Address.AddressFamily == AddressFamily.InterNetwork));
 }

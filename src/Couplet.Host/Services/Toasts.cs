@@ -19,9 +19,9 @@ public sealed class Toasts
     private readonly CoupletService _svc;
     private bool _locked;
     /// <summary>key, reply text</summary>
-    public event System.Action<string, string>? ReplyRequested;
-    public event System.Action<string>? OpenRequested;
-    public event System.Action<string, string>? ActionRequested;
+    public event Action<string, string>? ReplyRequested;
+    public event Action<string>? OpenRequested;
+    public event Action<string, string>? ActionRequested;
 
     public Toasts(CoupletService svc)
     {
@@ -35,7 +35,7 @@ public sealed class Toasts
                 else if (e.Reason == SessionSwitchReason.SessionUnlock) _locked = false;
             };
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             _available = false;
             PhoneLinkLog.Warn($"toasts unavailable: {ex.Message}");
@@ -57,7 +57,7 @@ public sealed class Toasts
     /// is checked against local time at each show.
     /// </summary>
     private bool Quiet => _svc.Settings.QuietHours && _svc.Sync.PhonePro &&
-        _svc.Settings.InQuietHours(System.DateTime.Now);
+        _svc.Settings.InQuietHours(DateTime.Now);
 
     public void ShowNotification(NotifPost n)
     {
@@ -75,8 +75,6 @@ public sealed class Toasts
                 .AddText(body)
                 .AddAttributionText("Couplet · " + n.App);
 
-            // want counts quick-reply buttons added. Nothing below reads it.
-            int want = 0;
             if (n.ReplyAction != null && !hidden)
             {
                 b.AddInputTextBox("reply", L.Get("TypeReply"));
@@ -86,7 +84,6 @@ public sealed class Toasts
                     {
                         b.AddButton(new ToastButton().SetContent(s).AddArgument("a", "quick")
                             .AddArgument("key", n.Key).AddArgument("text", s));
-                        want++;
                     }
                 b.AddButton(new ToastButton().SetContent(L.Get("Send")).AddArgument("a", "reply")
                     .AddArgument("key", n.Key).SetTextBoxId("reply"));
@@ -103,7 +100,7 @@ public sealed class Toasts
             // replaces the toast in place.
             b.Show(t => { t.Tag = Tag(n.Key); t.Group = "notif"; });
         }
-        catch (System.Exception ex) { PhoneLinkLog.Warn($"toast: {ex.Message}"); }
+        catch (Exception ex) { PhoneLinkLog.Warn($"toast: {ex.Message}"); }
     }
 
     /// <summary>Update an existing notification toast in place (e.g. its mapped actions loaded late).</summary>
@@ -113,7 +110,7 @@ public sealed class Toasts
     {
         if (!_available) return;
         try { ToastNotificationManagerCompat.History.Remove(Tag(key), "notif"); }
-        catch (System.Exception) { } // taskbar was restarted underneath us — nothing left to clear
+        catch (Exception) { } // taskbar was restarted underneath us — nothing left to clear
     }
 
     public void ShowShare(ShareMsg s, string phoneName)
@@ -130,7 +127,7 @@ public sealed class Toasts
             if (!_svc.Settings.Sound) b.AddAudio(new ToastAudio { Silent = true });
             b.Show();
         }
-        catch (System.Exception ex) { PhoneLinkLog.Warn($"toast: {ex.Message}"); }
+        catch (Exception ex) { PhoneLinkLog.Warn($"toast: {ex.Message}"); }
     }
 
     public void ShowFile(Transfer t, string phoneName)
@@ -148,11 +145,11 @@ public sealed class Toasts
             // The inline image is only added when the file still exists, because a missing file
             // would make the toast fail.
             if (FileNames.IsImage(t.Name) && File.Exists(t.FinalPath))
-                b.AddInlineImage(new System.Uri(t.FinalPath));
+                b.AddInlineImage(new Uri(t.FinalPath));
             if (!_svc.Settings.Sound) b.AddAudio(new ToastAudio { Silent = true });
             b.Show();
         }
-        catch (System.Exception ex) { PhoneLinkLog.Warn($"toast: {ex.Message}"); }
+        catch (Exception ex) { PhoneLinkLog.Warn($"toast: {ex.Message}"); }
     }
 
     private void OnActivated(ToastNotificationActivatedEventArgsCompat e)
@@ -179,14 +176,14 @@ public sealed class Toasts
                     break;
                 // Only absolute http and https URLs are launched. Any other scheme falls to the
                 // default case.
-                case "url" when text != null && System.Uri.TryCreate(text.Trim(), System.UriKind.Absolute, out var u)
+                case "url" when text != null && Uri.TryCreate(text.Trim(), UriKind.Absolute, out var u)
                     && (u.Scheme == "http" || u.Scheme == "https"):
                     CoupletService.OpenFile(u.ToString()); // http(s) only — never hand ms-appinstaller:/search-ms:/etc.
                     break;
                 case "copy" when text != null:
                     // Activation can arrive off the UI thread, so clipboard access is marshalled
                     // to the WPF dispatcher. echo: false is passed with the text.
-                    System.Windows.Application.Current.Dispatcher.Invoke(() => _svc.Clipboard.SetText(text, echo: false));
+                    Application.Current.Dispatcher.Invoke(() => _svc.Clipboard.SetText(text, echo: false));
                     break;
                 case "openfile" when path != null && File.Exists(path): CoupletService.OpenFile(path); break;
                 case "showfile" when path != null: CoupletService.ShowInFolder(path); break;
@@ -195,6 +192,6 @@ public sealed class Toasts
                 default: OpenRequested?.Invoke(key ?? ""); break;
             }
         }
-        catch (System.Exception ex) { PhoneLinkLog.Warn($"toast activation: {ex.Message}"); }
+        catch (Exception ex) { PhoneLinkLog.Warn($"toast activation: {ex.Message}"); }
     }
 }

@@ -79,7 +79,7 @@ public sealed class TrayIcon : IDisposable
         Refresh();
     }
 
-    private ToolStripMenuItem Item(string icon, System.Action onClick) =>
+    private ToolStripMenuItem Item(string icon, Action onClick) =>
         new("", RenderGlyph(icon, MenuInk, 20), (_, _) => onClick());
 
     public void Refresh()
