@@ -16,7 +16,7 @@ public sealed class AutoClipDialog : Dialog
     private readonly StackPanel _devices = new() { Margin = new Thickness(0, 12, 0, 0) };
     private readonly TextBlock _status = Ui.T("", "Body2", 13);
     private readonly Button _grant;
-    private string _serial;
+    private string? _serial;
 
     public AutoClipDialog(Window? owner, CoupletService svc) : base(owner, L.Get("AutoClipPhone"))
     {

@@ -2,8 +2,8 @@ using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using Couplet.Host.Services;
+using Couplet.Core;
 using PhoneLink.Core;
-using WinForms = System.Windows.Forms;
 
 namespace Couplet.Host.Views;
 
@@ -55,37 +55,37 @@ public sealed class DoctorView : UserControl
     public void Refresh()
     {
         var phone = _svc.PhoneName;
-        var title = Ui.M(Ui.T(Couplet.Host.Services.L.F("DocTitle", phone), "ScreenTitle"), 0, 6, 0, 0);
+        var title = Ui.M(Ui.T(L.F("DocTitle", phone), "ScreenTitle"), 0, 6, 0, 0);
         var intro = Ui.M(Ui.R("DocSub", "Body2"), 0, 8, 0, 14);
 
         var rows = new List<UIElement>();
         // Three states: true shows ok, false shows warn plus the Allow button, and null shows
         // wait.
         var fwState = _firewallOk == true ? "ok" : (_firewallOk == false ? "warn" : "wait");
-        var fwSub = _firewallOk == true ? Couplet.Host.Services.L.Get("DocFirewallOk")
-                   : (_firewallOk == false ? Couplet.Host.Services.L.Get("DocFirewallBad") : Couplet.Host.Services.L.Get("DocChecking"));
-        rows.Add(CheckRow(fwState, Couplet.Host.Services.L.Get("DocFirewall"), fwSub,
+        var fwSub = _firewallOk == true ? L.Get("DocFirewallOk")
+                   : (_firewallOk == false ? L.Get("DocFirewallBad") : L.Get("DocChecking"));
+        rows.Add(CheckRow(fwState, L.Get("DocFirewall"), fwSub,
             _firewallOk == false ? Ui.B("SmallButton", "Allow", "shield", () => _ = AllowAsync()) : null));
 
         var nic = NetworkInfo.BestInterface();
         var port = _svc.Link.Port.ToString(CultureInfo.InvariantCulture);
         rows.Add(CheckRow(nic != null && _svc.Link.IsListening ? "ok" : "warn",
-            Couplet.Host.Services.L.Get("DocThisPc"),
-            nic != null ? Couplet.Host.Services.L.F("DocListening", nic.Value.Item2, nic.Value.Item3, port) : Couplet.Host.Services.L.F("DocNoNetwork", port), null));
+            L.Get("DocThisPc"),
+            nic != null ? L.F("DocListening", nic.Value.kind, nic.Value.ip, port) : L.F("DocNoNetwork", port), null));
 
         var (cat, friendly) = NetworkInfo.Category();
         var openNet = Ui.B("SmallButton", "OpenNetSettings", null, () => CoupletService.OpenFile("ms-settings:network-status"), null);
         // Only Public warns. Private and domain networks count as ok, and any other category is
         // shown as unknown, with the network settings button offered.
         rows.Add(cat == NetCategory.Public
-            ? CheckRow("warn", Couplet.Host.Services.L.Get("DocNetType"), Couplet.Host.Services.L.Get("DocPublic"), openNet)
+            ? CheckRow("warn", L.Get("DocNetType"), L.Get("DocPublic"), openNet)
             : cat is NetCategory.Private or NetCategory.Domain
-                ? CheckRow("ok", Couplet.Host.Services.L.Get("DocNetType"), Couplet.Host.Services.L.F("DocPrivate", string.IsNullOrEmpty(friendly) ? Couplet.Host.Services.L.Get("Wifi") : friendly), null)
-                : CheckRow("wait", Couplet.Host.Services.L.Get("DocNetType"), Couplet.Host.Services.L.Get("DocNetUnknown"), openNet));
+                ? CheckRow("ok", L.Get("DocNetType"), L.F("DocPrivate", string.IsNullOrEmpty(friendly) ? L.Get("Wifi") : friendly), null)
+                : CheckRow("wait", L.Get("DocNetType"), L.Get("DocNetUnknown"), openNet));
 
         var seen = _svc.Sync.LastSeenMs;
-        rows.Add(CheckRow("none", Couplet.Host.Services.L.Get("DocPhone"),
-            seen != null ? Couplet.Host.Services.L.F("DocPhoneLastSeen", Couplet.Host.Services.L.Time(seen.Value)) : Couplet.Host.Services.L.Get("DocPhoneNever"), null));
+        rows.Add(CheckRow("none", L.Get("DocPhone"),
+            seen != null ? L.F("DocPhoneLastSeen", L.Time(seen.Value)) : L.Get("DocPhoneNever"), null));
 
         var showQr = Ui.B("PrimaryButton", "ShowQr", "qr", _win.ShowPairing);
         showQr.Padding = new Thickness(16, 0, 20, 0);
@@ -94,8 +94,8 @@ public sealed class DoctorView : UserControl
             // Refresh runs before the poll so the USB instructions appear at once. The poll is
             // skipped when adb is missing or unavailable, or when USB is turned off.
             _showUsb = true; Refresh();
-            var adb0 = _svc.Adb;
-            if (adb0 != null && adb0.Available && !_svc.NoUsb) _ = adb0.PollOnceAsync();
+            var adb = _svc.Adb;
+            if (adb != null && adb.Available && !_svc.NoUsb) _ = adb.PollOnceAsync();
         });
         usb.Margin = new Thickness(8, 0, 0, 0);
         var actions = Ui.M(Ui.H(showQr, usb), 0, 12, 0, 0);
@@ -134,7 +134,7 @@ public sealed class DoctorView : UserControl
     private async Task AllowAsync()
     {
         var exe = Environment.ProcessPath ?? "";
-        var ok = await FirewallHelper.AddRuleElevatedAsync("Couplet", exe, default, 47621, 9);
+        var ok = await FirewallHelper.AddRuleElevatedAsync("Couplet", exe, default, SyncWire.BasePort, SyncWire.PortCount);
         PhoneLinkLog.Info("firewall allow: " + ok);
         // Resetting the timestamp lets this re-check run at once, so the row reflects the new rule
         // without waiting out the 20 second window.

@@ -197,7 +197,7 @@ public sealed class FilesView : UserControl
         r.Bar.Visibility = t.State is TransferState.Running or TransferState.Waiting
             ? Visibility.Visible : Visibility.Collapsed;
         r.Bar.Value = t.Fraction;
-        r.Bar.SetResourceReference(System.Windows.Controls.Control.ForegroundProperty,
+        r.Bar.SetResourceReference(Control.ForegroundProperty,
             warn ? "WarnBrush" : "PrimaryBrush");
 
         // Any active transfer offers Stop. A finished incoming file offers Open and a finished
@@ -331,15 +331,13 @@ public sealed class FilesView : UserControl
             var btn = new Button
             {
                 Style = Ui.S("RowButton"), Content = tile,
-                Background = System.Windows.Media.Brushes.Transparent,
+                Background = Brushes.Transparent,
             };
-            // The id is copied into a local so each button fetches its own photo.
-            var id = p.Id;
             btn.Click += (_, _) =>
             {
                 // The list entry carries only a thumbnail; the full photo is
                 // fetched on request.
-                sync.GetPhotoAsync(id);
+                sync.GetPhotoAsync(p.Id);
                 // The fetch is started without being awaited, so this message appears as soon as
                 // the request is made.
                 _win.Snack(L.Get("Save") + " · " + p.Name);

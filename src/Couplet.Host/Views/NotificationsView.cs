@@ -62,10 +62,10 @@ public sealed class NotificationsView : UserControl
 
     public void Refresh()
     {
-        var n = _svc.Sync;
+        var sync = _svc.Sync;
         // The digest shows only when PhonePro is set and a digest exists. Otherwise the slot is
         // emptied.
-        _digest.Content = n.PhonePro && n.Digest is { } d ? DigestCard(d) : null;
+        _digest.Content = sync.PhonePro && sync.Digest is { } d ? DigestCard(d) : null;
 
         // Record what is being typed and which card, if any, to put the caret back in
         // once everything has been rebuilt.
@@ -79,7 +79,7 @@ public sealed class NotificationsView : UserControl
             if (box.IsKeyboardFocusWithin) keepTyping = (string)box.DataContext!;
         }
 
-        var all = n.Notifications.Items;
+        var all = sync.Notifications.Items;
 
         // Default to the topmost card that has a reply, so the first tap on a notification surfaces
         // a box to type into instead of five chips the eye passes over. Once the user collapses or

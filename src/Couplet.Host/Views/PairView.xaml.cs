@@ -124,7 +124,7 @@ public partial class PairView : UserControl
         UsbStatus.Visibility = Visibility.Visible;
         var a = _svc.Adb;
         if (a is { Available: true } && !_svc.NoUsb)
-            a.PollOnceAsync().ContinueWith(_ => Dispatcher.BeginInvoke((System.Action)Refresh));
+            a.PollOnceAsync().ContinueWith(_ => Dispatcher.BeginInvoke(Refresh));
         UsbStatus.Text = UsbText(_svc);
     }
 

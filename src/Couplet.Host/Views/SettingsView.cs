@@ -33,10 +33,9 @@ public sealed class SettingsView : UserControl
             ToggleRow("StartWithWindows", null, s.StartWithWindows, v =>
             {
                 s.StartWithWindows = v;
-                var svc = ((App)Application.Current).Service;
                 // Autostart registration is applied only for the default profile with network
                 // access; otherwise just the setting is stored.
-                if (svc is { ProfileDir: null, LoopbackOnly: false })
+                if (_svc is { ProfileDir: null, LoopbackOnly: false })
                 {
                     try { s.ApplyStartWithWindows(); }
                     catch (Exception ex) { PhoneLink.Core.PhoneLinkLog.Warn("autostart: " + ex.Message); }
@@ -130,15 +129,14 @@ public sealed class SettingsView : UserControl
             // the current language.
             if (literal) seg.Content = label; else seg.SetResourceReference(ContentControl.ContentProperty, "s_" + label);
             if (literal && value == "ar") seg.SetResourceReference(Control.FontFamilyProperty, "ArabicFont");
-            var v = value;
             seg.Checked += (_, _) =>
             {
                 if (_building) return;
-                set(v);
+                set(value);
                 _svc.Settings.Save();
                 // Deferred so the rebuild happens after the Checked handler returns, not while the
                 // clicked button is being replaced.
-                Dispatcher.BeginInvoke((System.Action)Refresh);
+                Dispatcher.BeginInvoke(Refresh);
             };
             panel.Children.Add(seg);
         }

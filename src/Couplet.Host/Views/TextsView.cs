@@ -90,11 +90,10 @@ public sealed class TextsView : UserControl
             // A flat row; the selected one is shown by its fill.
             var row = new Button { Style = Ui.S("RowButton"), Content = new Border
                 { Child = grid, Padding = new Thickness(14, 11, 14, 11) } };
-            if (c.Id == _selected) Ui.Bg(row, "RaisedBrush"); else row.Background = System.Windows.Media.Brushes.Transparent;
-            var cid = c.Id;
+            if (c.Id == _selected) Ui.Bg(row, "RaisedBrush"); else row.Background = Brushes.Transparent;
             // Clearing the signature forces the bubble list to rebuild for the newly chosen
             // conversation even if its messages match what was shown.
-            row.Click += (_, _) => { _selected = cid; _lastSig = ""; Refresh(); };
+            row.Click += (_, _) => { _selected = c.Id; _lastSig = ""; Refresh(); };
             _convList.Children.Add(row);
 
             _convList.Children.Add(Ui.Rule());
@@ -190,8 +189,7 @@ public sealed class TextsView : UserControl
             var result = await _svc.Sync.ReplyInConversationAsync(id, t);
             // A null result means the reply was refused; the notice is marshalled back to the UI
             // thread because this continuation runs on the thread pool.
-            if (result is null) Dispatcher.BeginInvoke(
-                new Action(() => _win.Snack(L.F("CantReply", name))));
+            if (result is null) Dispatcher.BeginInvoke(() => _win.Snack(L.F("CantReply", name)));
         });
     }
 }
