@@ -24,22 +24,22 @@ public sealed class PhoneLinkHostOptions
 public sealed class PhoneLinkHost : IAsyncDisposable
 {
     static readonly TimeSpan PairingTimeout = TimeSpan.FromMinutes(2);
-    readonly PhoneLinkHostOptions _o;
+    readonly PhoneLinkHostOptions _options;
     readonly CancellationTokenSource _cts = new();
     readonly Dictionary<string, PeerContext> _peers = [];
     TcpListener? _listener;
 
-    public PhoneLinkHost(PhoneLinkHostOptions options) => _o = options;
+    public PhoneLinkHost(PhoneLinkHostOptions options) => _options = options;
 
     /// <summary>The port actually bound, the first free one of the configured range.</summary>
     public int Port { get; private set; }
     public bool IsListening => _listener != null && !_cts.IsCancellationRequested;
-    public string PcName => _o.PcName;
+    public string PcName => _options.PcName;
     /// <summary>Pairing requests are refused while this is false.</summary>
     public bool PairingWindowOpen { get; set; }
     public PairingInvite CurrentInvite =>
-        new(_o.LoopbackOnly ? IPAddress.Loopback : PairingInvite.BestLocalAddress() ?? IPAddress.Loopback,
-            Port, PcName, _o.Identity.Fingerprint);
+        new(_options.LoopbackOnly ? IPAddress.Loopback : PairingInvite.BestLocalAddress() ?? IPAddress.Loopback,
+            Port, PcName, _options.Identity.Fingerprint);
 
     /// <summary>A phone asked to pair; raised off the UI thread.</summary>
     public event Action<PairingRequest>? PairingRequested;
@@ -48,15 +48,15 @@ public sealed class PhoneLinkHost : IAsyncDisposable
 
     public Task StartAsync()
     {
-        for (var port = _o.BasePort; port < _o.BasePort + _o.PortCount && _listener == null; port++)
+        for (var port = _options.BasePort; port < _options.BasePort + _options.PortCount && _listener == null; port++)
         {
-            var l = new TcpListener(_o.LoopbackOnly ? IPAddress.Loopback : IPAddress.Any, port);
+            var l = new TcpListener(_options.LoopbackOnly ? IPAddress.Loopback : IPAddress.Any, port);
             try { l.Start(); _listener = l; Port = port; }
             catch (SocketException) { }
         }
-        if (_listener == null) throw new IOException($"No free port in {_o.BasePort}..{_o.BasePort + _o.PortCount - 1}");
-        PhoneLinkLog.Info($"PhoneLink listening on port {Port}{(_o.LoopbackOnly ? " (loopback)" : "")}");
-        if (_o.AdvertiseMdns) PhoneLinkLog.Info($"mDNS is not available here; {_o.MdnsInstanceName} is not advertised");
+        if (_listener == null) throw new IOException($"No free port in {_options.BasePort}..{_options.BasePort + _options.PortCount - 1}");
+        PhoneLinkLog.Info($"PhoneLink listening on port {Port}{(_options.LoopbackOnly ? " (loopback)" : "")}");
+        if (_options.AdvertiseMdns) PhoneLinkLog.Info($"mDNS is not available here; {_options.MdnsInstanceName} is not advertised");
         _ = AcceptLoopAsync(_listener);
         return Task.CompletedTask;
     }
@@ -64,7 +64,7 @@ public sealed class PhoneLinkHost : IAsyncDisposable
     /// <summary>Forgets a phone: its pin goes and its session ends; the modules are told before it returns.</summary>
     public void Unpair(string fingerprint)
     {
-        _o.Pins.Remove(fingerprint);
+        _options.Pins.Remove(fingerprint);
         PeerContext? peer;
         lock (_peers) _peers.Remove(fingerprint, out peer);
         if (peer == null) return;
@@ -76,7 +76,7 @@ public sealed class PhoneLinkHost : IAsyncDisposable
     void TellDisconnected(PeerContext peer)
     {
         if (Interlocked.Exchange(ref peer.DisconnectTold, 1) == 1) return;
-        foreach (var m in _o.Modules)
+        foreach (var m in _options.Modules)
             try { m.OnPeerDisconnected(peer); } catch (Exception e) { PhoneLinkLog.Error("disconnect", e); }
     }
 
@@ -105,7 +105,7 @@ public sealed class PhoneLinkHost : IAsyncDisposable
             var fp = Wire.Str(hello, "fp") ?? "";
             var name = Wire.Str(hello, "name") ?? "Phone";
             if (op == "pair") { await PairAsync(stream, gate, fp, name).ConfigureAwait(false); tcp.Dispose(); return; }
-            if (!_o.Pins.Contains(fp)) { await ReplyAsync(stream, gate, "unpaired").ConfigureAwait(false); tcp.Dispose(); return; }
+            if (!_options.Pins.Contains(fp)) { await ReplyAsync(stream, gate, "unpaired").ConfigureAwait(false); tcp.Dispose(); return; }
             if (op == "session") await SessionAsync(tcp, stream, gate, fp, name).ConfigureAwait(false);
             else if (op == "channel") await ChannelAsync(tcp, stream, gate, fp, Wire.Str(hello, "channel") ?? "", Wire.Str(hello, "session")).ConfigureAwait(false);
             else tcp.Dispose();
@@ -117,8 +117,8 @@ public sealed class PhoneLinkHost : IAsyncDisposable
     }
 
     Task ReplyAsync(Stream s, SemaphoreSlim gate, string? error) =>
-        Wire.SendJsonAsync(s, gate, new { ok = error == null, error, pc = PcName, fp = _o.Identity.Fingerprint,
-            caps = _o.Modules.ToDictionary(m => m.CapabilityId, m => m.ProtocolVersion) }, _cts.Token);
+        Wire.SendJsonAsync(s, gate, new { ok = error == null, error, pc = PcName, fp = _options.Identity.Fingerprint,
+            caps = _options.Modules.ToDictionary(m => m.CapabilityId, m => m.ProtocolVersion) }, _cts.Token);
 
     async Task PairAsync(Stream s, SemaphoreSlim gate, string fp, string name)
     {
@@ -138,7 +138,7 @@ public sealed class PhoneLinkHost : IAsyncDisposable
             req.Outcome = code is not { } c ? PairingOutcome.Rejected
                 : req.Matches(Wire.Str(c, "code")) ? PairingOutcome.Paired : PairingOutcome.WrongCode;
         }
-        if (req.Outcome == PairingOutcome.Paired) _o.Pins.Add(new PinnedDevice(name, fp));
+        if (req.Outcome == PairingOutcome.Paired) _options.Pins.Add(new PinnedDevice(name, fp));
         PhoneLinkLog.Info($"Pairing with {name}: {req.Outcome}");
         try
         {
@@ -166,7 +166,7 @@ public sealed class PhoneLinkHost : IAsyncDisposable
             await ReplyAsync(s, gate, null).ConfigureAwait(false);
             PhoneLinkLog.Info($"Session with {name} ({fp[..8]})");
             _ = PingLoopAsync(peer, ct);
-            foreach (var m in _o.Modules) await m.OnPeerConnectedAsync(peer, ct).ConfigureAwait(false);
+            foreach (var m in _options.Modules) await m.OnPeerConnectedAsync(peer, ct).ConfigureAwait(false);
             while (await Wire.ReadAsync(s, ct).ConfigureAwait(false) is { } f)
             {
                 Interlocked.Exchange(ref peer.LastHeardTicks, Environment.TickCount64);
@@ -192,7 +192,7 @@ public sealed class PhoneLinkHost : IAsyncDisposable
         {
             using var doc = JsonDocument.Parse(payload);
             if (Wire.Str(doc.RootElement, "t") is not { } type) return;
-            foreach (var h in _o.Modules.OfType<IPhoneLinkMessageHandler>())
+            foreach (var h in _options.Modules.OfType<IPhoneLinkMessageHandler>())
                 await h.OnMessageAsync(peer, type, doc.RootElement, ct).ConfigureAwait(false);
         }
         catch (Exception e) when (e is not OperationCanceledException) { PhoneLinkLog.Error("message", e); }
@@ -205,8 +205,8 @@ public sealed class PhoneLinkHost : IAsyncDisposable
         {
             while (peer.IsConnected)
             {
-                await Task.Delay(_o.PingInterval, ct).ConfigureAwait(false);
-                if (Environment.TickCount64 - Interlocked.Read(ref peer.LastHeardTicks) > _o.LinkLostAfter.TotalMilliseconds)
+                await Task.Delay(_options.PingInterval, ct).ConfigureAwait(false);
+                if (Environment.TickCount64 - Interlocked.Read(ref peer.LastHeardTicks) > _options.LinkLostAfter.TotalMilliseconds)
                 {
                     PhoneLinkLog.Info($"Link to {peer.Name} lost");
                     peer.Close();
@@ -222,7 +222,7 @@ public sealed class PhoneLinkHost : IAsyncDisposable
     {
         PeerContext? peer;
         lock (_peers) peer = _peers.GetValueOrDefault(fp);
-        var module = _o.Modules.FirstOrDefault(m => name == m.CapabilityId || name.StartsWith(m.CapabilityId + ".", StringComparison.Ordinal));
+        var module = _options.Modules.FirstOrDefault(m => name == m.CapabilityId || name.StartsWith(m.CapabilityId + ".", StringComparison.Ordinal));
         if (peer is not { IsConnected: true } || module == null)
         {
             await ReplyAsync(s, gate, peer == null ? "no-session" : "unknown-channel").ConfigureAwait(false);
