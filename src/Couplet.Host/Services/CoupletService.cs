@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.IO;
-using System.Security.Cryptography.X509Certificates;
 using Couplet.Core;
 using PhoneLink.Core;
 

@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
-using System.Windows;
 using PhoneLink.Core;
 
 namespace Couplet.Host.Services;

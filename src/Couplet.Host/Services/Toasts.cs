@@ -1,6 +1,3 @@
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
 using Couplet.Core;
 using Microsoft.Toolkit.Uwp.Notifications;
 using Microsoft.Win32;

@@ -1,10 +1,6 @@
-using System;
 using System.Drawing;
 using System.Windows.Forms;
-using PhoneLink.Core;
 using Color = System.Drawing.Color;
-using Font = System.Drawing.Font;
-using Icon = System.Drawing.Icon;
 using Pen = System.Drawing.Pen;
 using WpfColor = System.Windows.Media.Color;
 using WpfIcon = Couplet.Host.Controls.Icon;

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using PhoneLink.Core;
-using Couplet.Host.Controls;
 using Couplet.Host.Services;
 
 namespace Couplet.Host.Views;

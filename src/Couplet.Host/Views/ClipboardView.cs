@@ -1,6 +1,5 @@
 using System.Text.RegularExpressions;
 using Couplet.Core;
-using Couplet.Host.Controls;
 using Couplet.Host.Services;
 
 namespace Couplet.Host.Views;

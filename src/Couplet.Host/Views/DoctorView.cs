@@ -1,6 +1,4 @@
 using System.Globalization;
-using System.Windows;
-using System.Windows.Controls;
 using Couplet.Host.Services;
 using Couplet.Core;
 using PhoneLink.Core;

@@ -1,9 +1,4 @@
-using System.IO;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Media;
 using Couplet.Core;
-using Couplet.Host.Controls;
 using Couplet.Host.Services;
 
 namespace Couplet.Host.Views;

@@ -1,8 +1,5 @@
-using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
-using System.Windows.Media;
 using Couplet.Core;
 using Couplet.Host.Services;
 

@@ -1,7 +1,3 @@
-using System.IO;
-using System.Linq;
-using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Media.Imaging;
 using PhoneLink.Core;
 using QRCoder;

@@ -1,9 +1,4 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Windows;
 using System.Windows.Automation;
-using System.Windows.Controls;
 using Couplet.Host.Services;
 
 namespace Couplet.Host.Views;

@@ -1,6 +1,3 @@
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Media;
 using Couplet.Core;
 using Couplet.Host.Services;
 
